@@ -1,0 +1,14 @@
+using System.Windows;
+using System.Windows.Controls;
+
+
+namespace norrefen
+{
+    public partial class NorrefenEmailClientMessageBody : UserControl
+    {
+        public NorrefenEmailClientMessageBody()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SharpUpnp
+{
+	public enum Protocol
+	{
+		UDP,
+
+		TCP
+	}
+}
