@@ -12,9 +12,9 @@ namespace SharpUpnp
 	{
 		#region Constants
 
-		private const string BROADCAST_ADDRESS = "239.255.255.250";
+		public static string BROADCAST_ADDRESS = "239.255.255.250";
 
-		private const int BROADCAST_ADDRESS_PORT = 1900;
+		public static int BROADCAST_ADDRESS_PORT = 1900;
 
 		private const string BROADCAST_MESSAGE = "M-SEARCH * HTTP/1.1\r\nHOST: {0}:{1}\r\nST: upnp:rootdevice\r\nMAN: \"ssdp:discover\"\r\nMX: 3\r\n\r\n\r\n";
 
