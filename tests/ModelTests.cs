@@ -88,22 +88,25 @@ namespace Norrefen.Tests
         [Fact]
         public void FileListedInTheMessageArrivesThroughTheAgent()
         {
-            string name = "urn_uuid_" + Guid.NewGuid() + "_plan.pdf";
-            File.WriteAllText(Path.Combine(NorrefenGlobals.AgentPath(), "submit", name), "twelve bytes");
+            string[] names = { "urn_uuid_" + Guid.NewGuid() + "_plan.pdf", "urn_uuid_" + Guid.NewGuid() + "_notes, v2.txt" };
             using (MailMessage mail = new MailMessage(Me, Me, "Plan", "The plan travels through the agent."))
             using (SmtpClient smtp = new SmtpClient("127.0.0.1", agent.SmtpPort))
             {
-                mail.Headers.Add("X-Norrefen-Attachment", name + "; 12");
+                foreach (string name in names)
+                {
+                    File.WriteAllText(Path.Combine(NorrefenGlobals.AgentPath(), "submit", name), "twelve bytes");
+                    mail.Headers.Add("X-Norrefen-Attachment", name + "; 12");
+                }
                 smtp.Credentials = new NetworkCredential(Me, "secret");
                 smtp.Send(mail);
             }
 
             POP3Repository repository = new POP3Repository(pop3State);
             Assert.Equal(0, repository.SyncPOP3Repository5(false));
-            AttachmentMeta a = repository.FindAll().Single().Attachments.Single();
-            Assert.Equal(name, a.FilePath);
-            Assert.Equal(12, a.size);
-            Assert.True(File.Exists(Path.Combine(NorrefenGlobals.AgentIncomingPath(), a.FilePath)));
+            List<AttachmentMeta> attachments = repository.FindAll().Single().Attachments;
+            Assert.Equal(names, attachments.Select(a => a.FilePath));
+            Assert.All(attachments, a => Assert.Equal(12, a.size));
+            Assert.All(attachments, a => Assert.True(File.Exists(Path.Combine(NorrefenGlobals.AgentIncomingPath(), a.FilePath))));
         }
 
         [Fact]

@@ -350,11 +350,10 @@ namespace NorrefenAgent
                 int colon = header.IndexOf(':');
                 if (colon > 0 && string.Equals(header.Substring(0, colon).Trim(), "X-Norrefen-Attachment", StringComparison.OrdinalIgnoreCase))
                 {
-                    string value = DecodeWords(header.Substring(colon + 1));
-                    string name = value.Split(';')[0].Trim();
-                    if (name.Length > 0)
+                    // "name; size", several joined by commas when a client folds them into one header
+                    foreach (Match entry in Regex.Matches(DecodeWords(header.Substring(colon + 1)), @"(urn_uuid_.+?);\s*\d+\s*(?:,|$)"))
                     {
-                        names.Add(name);
+                        names.Add(entry.Groups[1].Value.Trim());
                     }
                 }
             }

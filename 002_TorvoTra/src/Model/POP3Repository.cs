@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace norrefen.Model
@@ -152,12 +153,13 @@ namespace norrefen.Model
                 ?? leaves.FirstOrDefault(p => !(p is MIME_attachment));
             m.Body = text == null ? "" : text.Body;
 
+            // "urn_uuid_<uuid>_<name>; <size>", one header a file, or several joined by commas
             foreach (string listed in mail.HeaderValues("X-Norrefen-Attachment"))
             {
-                string[] fields = listed.Split(';');
-                long size;
-                long.TryParse(fields.Length > 1 ? fields[1].Trim() : "0", out size);
-                m.Attachments.Add(new AttachmentMeta { FilePath = fields[0].Trim(), size = size });
+                foreach (Match entry in Regex.Matches(listed, @"(urn_uuid_.+?);\s*(\d+)\s*(?:,|$)"))
+                {
+                    m.Attachments.Add(new AttachmentMeta { FilePath = entry.Groups[1].Value.Trim(), size = long.Parse(entry.Groups[2].Value) });
+                }
             }
             foreach (MIME_attachment part in leaves.OfType<MIME_attachment>())
             {

@@ -26,7 +26,7 @@ namespace norrefen.Presenters
         public int Port { get; set; }
         public List<AttachmentMeta> AttachmentList { get; set; }
 
-        public int SendEmail()
+        public virtual int SendEmail()
         {
             Setting setting = new SettingRepository().FindAll().FirstOrDefault() ?? new Setting();
             string host = string.IsNullOrEmpty(Host) ? setting.SMTPServer : Host;

@@ -474,6 +474,10 @@ namespace norrefen
                 {
                     _UserProfile = allProfiles.ElementAt(0);
                 }
+                else
+                {
+                    _UserProfile = new Profile();
+                }
 
                 if (_UserProfile != null)
                 {

@@ -263,7 +263,7 @@ namespace norrefen.Views
                 MessageBox.Show(ret, "CreateDirsForAgent");
             }
 
-            fileName = agentDir + "\\NorrefenAgent.properties";
+            fileName = agentDir + "\\ScaylAgent.properties";
             if (APropertyFile != null)
             {
                 fileName = agentDir + APropertyFile;
@@ -300,9 +300,9 @@ namespace norrefen.Views
                     // Define which port we will use for media transfer
                     // port # is much less critical than the external IP
                     screenProgress = 78;
-                    d[0].DeletePortMapping(PortNumer, Protocol.Tcp, out response);
+                    d[0].DeletePortMapping(PortNumer, Protocol.TCP, out response);
 
-                    if (!d[0].AddPortMapping(PortNumer, Protocol.Tcp, out response))
+                    if (!d[0].AddPortMapping(PortNumer, Protocol.TCP, out response))
                     {
                         externalIP = "0.0.0.0";
                     }
@@ -335,7 +335,7 @@ namespace norrefen.Views
 
                 
                 strFilelist = "node.id=" + nid + "\r\n";
-                strFilelist = strFilelist + "node.domain=net.example\r\n";
+                strFilelist = strFilelist + "node.domain=" + _setting.SMTPUser.Substring(_setting.SMTPUser.IndexOf('@') + 1) + "\r\n";
                 strFilelist = strFilelist + "node.password=" + npass + "\r\n";
                 strFilelist = strFilelist + @"nodeaddress.cache=cache.net.example" + "\r\n";
                 strFilelist = strFilelist + @"node.mediaroot=" + nmediaroot + "\r\n";

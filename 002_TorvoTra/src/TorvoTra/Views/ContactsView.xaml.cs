@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using norrefen.Model;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
-using norrefen.BaseClasses;
 
 namespace norrefen.Views
 {

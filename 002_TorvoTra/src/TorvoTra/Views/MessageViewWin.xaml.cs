@@ -520,24 +520,13 @@ namespace norrefen.Views
         {
             int swsend = 0;
 
-            // delete from outbox repository if the message is open from the outbox
-            if (_OpenFromOutbox)
-            {
-                Presenter.RemoveFromOutbox(AttachmentList);
-            }
-         
-
+            // a message resent from the outbox stays there until it is delivered; a failed send keeps it
             swsend = NorrefenSend();
             
             if (swsend == 0)
             {
                 Presenter.Close();
                 this.Close();
-            }
-
-            if (_OpenFromOutbox)
-            {
-                DeleteAction();
             }
         }
 
@@ -855,8 +844,8 @@ namespace norrefen.Views
             }
             else
             {
-                txtTo.Text.Trim(' ');
-                txtTo.Text.Trim(';');
+                txtTo.Text = txtTo.Text.Trim(' ');
+                txtTo.Text = txtTo.Text.Trim(';');
                 this.txtTo.Text = this.txtTo.Text + " ; " + this.AddRecipient();
             }
             this.Message.To = this.txtTo.Text;
@@ -870,8 +859,8 @@ namespace norrefen.Views
             }
             else
             {
-                txtCC.Text.Trim(' ');
-                txtCC.Text.Trim(';');
+                txtCC.Text = txtCC.Text.Trim(' ');
+                txtCC.Text = txtCC.Text.Trim(';');
                 this.txtCC.Text = this.txtCC.Text + " ; " + this.AddRecipient();
             }
             this.Message.CC = this.txtCC.Text;
@@ -885,8 +874,8 @@ namespace norrefen.Views
             }
             else
             {
-                txtBCC.Text.Trim(' ');
-                txtBCC.Text.Trim(';');
+                txtBCC.Text = txtBCC.Text.Trim(' ');
+                txtBCC.Text = txtBCC.Text.Trim(';');
                 this.txtBCC.Text = this.txtBCC.Text + " ; " + this.AddRecipient();
             }
             this.Message.Bcc = this.txtBCC.Text;

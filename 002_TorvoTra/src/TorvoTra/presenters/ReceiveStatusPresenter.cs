@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using norrefen.Views;
 using norrefen.Model;
 using System.Windows;
-using norrefen.BaseClasses;
 
 namespace norrefen.Presenters
 {

@@ -289,8 +289,8 @@ namespace norrefen.Views
                 rnd.Next(0, 10000);
                 if (splashScreen != null)
                 splashScreen.UpdateProgress(78);
-                devices[0].DeletePortMapping(localPort.GetValueOrDefault(), Protocol.Tcp, out response);
-                if (devices[0].AddPortMapping(localPort.GetValueOrDefault(), Protocol.Tcp, out response) == false)
+                devices[0].DeletePortMapping(localPort.GetValueOrDefault(), Protocol.TCP, out response);
+                if (devices[0].AddPortMapping(localPort.GetValueOrDefault(), Protocol.TCP, out response) == false)
                 {
                     addr = "0.0.0.0";
                 }

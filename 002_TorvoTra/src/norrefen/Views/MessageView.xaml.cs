@@ -266,19 +266,15 @@ namespace norrefen.Views
             {
                 this.AttachmentList = this.message.Attachments;
                 AttachList.ItemsSource = FilesAttached;
-                Presenter.RemoveFromOutbox(AttachmentList);
             }
             sent = NorrefenSend();
             // to deal with the situation after receipt of return code
+            // (a message resent from the outbox stays there until it is delivered; a failed send keeps it)
 
             if (sent == 0 ) // if succesful send
             {
                 Presenter.SaveToOutbox(_attachmentList);
                 Presenter.Close();
-            }
-            if (_OpenFromOutbox == true)
-            {
-                DeleteAction();
             }
 		}
 

@@ -426,6 +426,20 @@ namespace norrefen.Presenters {
             _applicationPresenter.NewMessageAsReply(ReplyMessage);
         }
 
+        public void Close() {
+            View.Close();
+        }
+
+        public void Delete() {
+            _applicationPresenter.DeleteFromInboxRepo(Message);
+            if (_applicationPresenter.NextInboxMessage != null) {
+                _applicationPresenter.OpenInboxMessageAsTab(_applicationPresenter.NextInboxMessage);
+            }
+            else {
+                Close();
+            }
+        }
+
         public void archive_Click() {
         }
 
