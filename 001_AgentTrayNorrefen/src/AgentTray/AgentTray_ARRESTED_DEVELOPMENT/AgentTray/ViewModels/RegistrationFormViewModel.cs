@@ -531,6 +531,11 @@ namespace AgentTrayNorrefen.ViewModels
                         ShowRegistrationValidationError = true;
                     }
                 }
+                else
+                {
+                    ValidationError = "There has been an error communication with Norrefen.  Please Try again later.";
+                    ShowRegistrationValidationError = true;
+                }
             }
             finally
             {
