@@ -64,7 +64,7 @@ namespace Norrefen.Tests
         [Fact]
         public void MailSentToTheOwnAddressIsDownloadedWithItsAttachment()
         {
-            WPFEmailer emailer = new WPFEmailer { From = NorrefenGlobals.SMTPUser(), To = Me + "; ", Subject = "Quarterly report", Body = "See the attached file." };
+            WPFEmailer emailer = new WPFEmailer { From = NorrefenGlobals.SMTPUser(), To = Me + "; ", Subject = "Rapport för år 2026", Body = "Se bifogad fil, även på svenska." };
             emailer.AttachmentList = new List<AttachmentMeta> { new AttachmentMeta { FilePath = TempFile("report.txt", "figures") } };
             Assert.Equal(0, emailer.SendEmail());
 
@@ -72,8 +72,8 @@ namespace Norrefen.Tests
 
             MessageMeta m = new POP3Repository(pop3State).FindAll().Single();
             Assert.Contains(Me, m.From);
-            Assert.Equal("Quarterly report", m.Subject);
-            Assert.Equal("See the attached file.", m.Body);
+            Assert.Equal("Rapport för år 2026", m.Subject);
+            Assert.Equal("Se bifogad fil, även på svenska.", m.Body);
             AttachmentMeta a = m.Attachments.Single();
             Assert.StartsWith("clt_uuid_", a.FilePath);
             Assert.Equal("report.txt", a.FilePath.Substring(46));
@@ -83,6 +83,19 @@ namespace Norrefen.Tests
             // deleted on the server: the next download brings nothing new
             Assert.Equal(0, new POP3Repository(pop3State).SyncPOP3Repository5(false));
             Assert.Single(new POP3Repository(pop3State).FindAll());
+        }
+
+        [Fact]
+        public void MailKeptOnTheServerIsDownloadedOnce()
+        {
+            ChangeSetting(s => s.KeepPOP3 = true);
+            Assert.Equal(0, new WPFEmailer { From = Me, To = Me, Subject = "Kept", Body = "Stays on the server." }.SendEmail());
+
+            Assert.Equal(0, new POP3Repository(pop3State).SyncPOP3Repository5(false));
+            Assert.Equal(0, new POP3Repository(pop3State).SyncPOP3Repository5(false));
+
+            Assert.Equal("Kept", new POP3Repository(pop3State).FindAll().Single().Subject);
+            Assert.Single(Directory.GetFiles(Path.Combine(NorrefenGlobals.AgentPath(), "inbox")));
         }
 
         [Fact]
