@@ -353,8 +353,8 @@ namespace norrefen.Presenters
                 start.RedirectStandardOutput = true;
                 start.RedirectStandardError = true;
                 Process agent = new Process { StartInfo = start };
-                dbg.AgentProcess = agent;
                 agent.Start();
+                dbg.AgentProcess = agent;
                 dbg.Show(start.FileName + " " + start.Arguments, "Agent started");
                 // at startup Shell3 begins reading its output; a restart later reads it here
                 if (dbg.POP3Ready)
