@@ -23,16 +23,14 @@ namespace NorrefenAgent
         internal readonly string Address, Domain, Folder, InboxFolder, IncomingFolder, ObjectStoreFolder, SubmitFolder;
 
         private readonly string password;
-        private readonly int pop3Setting, smtpSetting;
         private readonly object sync = new object();
-        private readonly List<TcpClient> clients = new List<TcpClient>();
-        private TcpListener pop3Listener, smtpListener;
+        private readonly TcpListener pop3Listener, smtpListener;
         private int connectionCount;
         private DateTime lastStamp = DateTime.MinValue;
 
         public NorrefenAgent(string propertiesFile)
         {
-            string fullPath = Path.GetFullPath(propertiesFile ?? throw new ArgumentNullException(nameof(propertiesFile)));
+            string fullPath = Path.GetFullPath(propertiesFile);
             var properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string rawLine in File.ReadAllLines(fullPath))
             {
@@ -43,11 +41,11 @@ namespace NorrefenAgent
                     properties[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
                 }
             }
-            password = Required(properties, "node.password", fullPath);
-            Domain = Required(properties, "node.domain", fullPath);
-            Address = Required(properties, "node.id", fullPath) + "@" + Domain;
-            Pop3Port = pop3Setting = PortSetting(properties, "pop3.port", 8110);
-            SmtpPort = smtpSetting = PortSetting(properties, "smtp.port", 8025);
+            password = properties["node.password"];
+            Domain = properties["node.domain"];
+            Address = properties["node.id"] + "@" + Domain;
+            pop3Listener = new TcpListener(IPAddress.Loopback, PortSetting(properties, "pop3.port", 8110));
+            smtpListener = new TcpListener(IPAddress.Loopback, PortSetting(properties, "smtp.port", 8025));
             Folder = Path.GetDirectoryName(fullPath);
             InboxFolder = Directory.CreateDirectory(Path.Combine(Folder, "inbox")).FullName;
             IncomingFolder = Directory.CreateDirectory(Path.Combine(Folder, "incoming")).FullName;
@@ -61,22 +59,8 @@ namespace NorrefenAgent
 
         public static void Main(string[] args)
         {
-            if (args == null || args.Length != 1)
-            {
-                Console.Error.WriteLine("Usage: NorrefenAgent <properties file>");
-                Environment.Exit(1);
-            }
-            var agent = default(NorrefenAgent);
-            try
-            {
-                agent = new NorrefenAgent(args[0]);
-                agent.Start();
-            }
-            catch (Exception e)
-            {
-                Console.Error.WriteLine("NorrefenAgent: " + e.Message);
-                Environment.Exit(2);
-            }
+            var agent = new NorrefenAgent(args[0]);
+            agent.Start();
             Console.WriteLine("Norrefen agent " + agent.Address + " listening on 127.0.0.1, POP3 port " + agent.Pop3Port
                 + ", SMTP port " + agent.SmtpPort + ", folder " + agent.Folder);
             Thread.Sleep(Timeout.Infinite);
@@ -84,49 +68,18 @@ namespace NorrefenAgent
 
         public void Start()
         {
-            lock (sync)
-            {
-                if (pop3Listener != null)
-                {
-                    throw new InvalidOperationException("The agent is already running.");
-                }
-                TcpListener pop3 = CreateListener(pop3Setting), smtp = CreateListener(smtpSetting);
-                try
-                {
-                    pop3.Start();
-                    smtp.Start();
-                }
-                catch
-                {
-                    pop3.Stop();
-                    smtp.Stop();
-                    throw;
-                }
-                pop3Listener = pop3;
-                smtpListener = smtp;
-                Pop3Port = ((IPEndPoint)pop3.LocalEndpoint).Port;
-                SmtpPort = ((IPEndPoint)smtp.LocalEndpoint).Port;
-                new Thread(() => AcceptLoop(pop3, "POP3")) { IsBackground = true }.Start();
-                new Thread(() => AcceptLoop(smtp, "SMTP")) { IsBackground = true }.Start();
-            }
+            pop3Listener.Start();
+            smtpListener.Start();
+            Pop3Port = ((IPEndPoint)pop3Listener.LocalEndpoint).Port;
+            SmtpPort = ((IPEndPoint)smtpListener.LocalEndpoint).Port;
+            new Thread(() => AcceptLoop(pop3Listener, "POP3")) { IsBackground = true }.Start();
+            new Thread(() => AcceptLoop(smtpListener, "SMTP")) { IsBackground = true }.Start();
         }
 
         public void Stop()
         {
-            List<TcpClient> open;
-            lock (sync)
-            {
-                if (pop3Listener == null)
-                {
-                    return;
-                }
-                pop3Listener.Stop();
-                smtpListener.Stop();
-                pop3Listener = smtpListener = null;
-                open = new List<TcpClient>(clients);
-                clients.Clear();
-            }
-            open.ForEach(Close);
+            pop3Listener.Stop();
+            smtpListener.Stop();
             Console.WriteLine("Norrefen agent stopped");
         }
 
@@ -171,50 +124,9 @@ namespace NorrefenAgent
             }
         }
 
-        private static string Required(Dictionary<string, string> properties, string key, string file)
-        {
-            if (!properties.TryGetValue(key, out string value) || value.Length == 0)
-            {
-                throw new InvalidDataException("Property " + key + " is missing in " + file);
-            }
-            return value;
-        }
-
         private static int PortSetting(Dictionary<string, string> properties, string key, int fallback)
         {
-            if (!properties.TryGetValue(key, out string value) || value.Length == 0)
-            {
-                return fallback;
-            }
-            if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out int port) || port > 65535)
-            {
-                throw new InvalidDataException("Property " + key + " is not a port number: " + value);
-            }
-            return port;
-        }
-
-        private static TcpListener CreateListener(int port)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            if (Environment.OSVersion.Platform == PlatformID.Unix && port != 0)
-            {
-                // Lets a restarted agent take its fixed port back while old connections are in TIME_WAIT.
-                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            }
-            return listener;
-        }
-
-        private static void Close(TcpClient client)
-        {
-            try
-            {
-                client.Client.Shutdown(SocketShutdown.Both);
-            }
-            catch (Exception)
-            {
-                // already closed by the other side
-            }
-            client.Close();
+            return properties.TryGetValue(key, out string value) ? int.Parse(value, CultureInfo.InvariantCulture) : fallback;
         }
 
         private void AcceptLoop(TcpListener listener, string protocol)
@@ -226,27 +138,10 @@ namespace NorrefenAgent
                 {
                     client = listener.AcceptTcpClient();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    lock (sync)
-                    {
-                        if (listener != pop3Listener && listener != smtpListener)
-                        {
-                            return;
-                        }
-                    }
-                    Console.WriteLine(protocol + " accept failed: " + e.Message);
-                    Thread.Sleep(100);
-                    continue;
-                }
-                lock (sync)
-                {
-                    if (listener != pop3Listener && listener != smtpListener)
-                    {
-                        client.Close();
-                        return;
-                    }
-                    clients.Add(client);
+                    // the listener was stopped
+                    return;
                 }
                 var channel = new LineChannel(client.GetStream(), protocol + " #" + Interlocked.Increment(ref connectionCount));
                 new Thread(() => Serve(client, channel, protocol == "POP3")) { IsBackground = true }.Start();
@@ -256,7 +151,6 @@ namespace NorrefenAgent
         private void Serve(TcpClient client, LineChannel channel, bool pop3)
         {
             channel.Log("connected from " + client.Client.RemoteEndPoint);
-            Exception error = null;
             try
             {
                 if (pop3)
@@ -267,18 +161,13 @@ namespace NorrefenAgent
                 {
                     new SmtpSession(this, channel).Run();
                 }
+                channel.Log("closed");
             }
             catch (Exception e)
             {
-                error = e;
+                channel.Log("closed after error: " + e.Message);
             }
-            bool stoppedByAgent;
-            lock (sync)
-            {
-                stoppedByAgent = !clients.Remove(client);
-            }
-            Close(client);
-            channel.Log(stoppedByAgent ? "closed by Stop" : error != null ? "closed after error: " + error.Message : "closed");
+            client.Close();
         }
 
         // yyyyMMddHHmmssfff_<guid>.eml with a strictly increasing time part, so names sort by arrival.
@@ -300,32 +189,25 @@ namespace NorrefenAgent
         // For mail to the own node: moves (only own recipients) or copies a listed file from submit to incoming.
         private void TransferAttachment(string name, bool own, bool move, LineChannel channel)
         {
-            try
+            string source = Path.Combine(SubmitFolder, name), target = Path.Combine(IncomingFolder, name);
+            if (!File.Exists(source))
             {
-                string source = Path.Combine(SubmitFolder, name), target = Path.Combine(IncomingFolder, name);
-                if (Path.GetFileName(name) != name || !File.Exists(source))
-                {
-                    channel.Log("attachment " + name + " is not in submit, skipped");
-                }
-                else if (!own)
-                {
-                    channel.Log("attachment " + name + " waits in submit");
-                }
-                else if (move)
-                {
-                    File.Delete(target);
-                    File.Move(source, target);
-                    channel.Log("attachment " + name + " moved from submit to incoming");
-                }
-                else
-                {
-                    File.Copy(source, target, true);
-                    channel.Log("attachment " + name + " copied from submit to incoming (left in submit)");
-                }
+                channel.Log("attachment " + name + " is not in submit, skipped");
             }
-            catch (Exception e)
+            else if (!own)
             {
-                channel.Log("attachment " + name + " skipped: " + e.Message);
+                channel.Log("attachment " + name + " waits in submit");
+            }
+            else if (move)
+            {
+                File.Delete(target);
+                File.Move(source, target);
+                channel.Log("attachment " + name + " moved from submit to incoming");
+            }
+            else
+            {
+                File.Copy(source, target, true);
+                channel.Log("attachment " + name + " copied from submit to incoming (left in submit)");
             }
         }
 
@@ -366,27 +248,20 @@ namespace NorrefenAgent
             value = Regex.Replace(value, @"\?=\s+=\?", "?==?");
             return Regex.Replace(value, @"=\?([^?*]+)[^?]*\?([BbQq])\?([^?]*)\?=", match =>
             {
-                try
+                Encoding encoding = Encoding.GetEncoding(match.Groups[1].Value);
+                string data = match.Groups[3].Value;
+                if (match.Groups[2].Value.ToUpperInvariant() == "B")
                 {
-                    Encoding encoding = Encoding.GetEncoding(match.Groups[1].Value);
-                    string data = match.Groups[3].Value;
-                    if (match.Groups[2].Value.ToUpperInvariant() == "B")
-                    {
-                        return encoding.GetString(Convert.FromBase64String(data));
-                    }
-                    var bytes = new List<byte>();
-                    for (int i = 0; i < data.Length; i++)
-                    {
-                        bool escape = data[i] == '=' && i + 2 < data.Length;
-                        bytes.Add(escape ? Convert.ToByte(data.Substring(i + 1, 2), 16) : data[i] == '_' ? (byte)' ' : (byte)data[i]);
-                        i += escape ? 2 : 0;
-                    }
-                    return encoding.GetString(bytes.ToArray());
+                    return encoding.GetString(Convert.FromBase64String(data));
                 }
-                catch (Exception)
+                var bytes = new List<byte>();
+                for (int i = 0; i < data.Length; i++)
                 {
-                    return match.Value;
+                    bool escape = data[i] == '=' && i + 2 < data.Length;
+                    bytes.Add(escape ? Convert.ToByte(data.Substring(i + 1, 2), 16) : data[i] == '_' ? (byte)' ' : (byte)data[i]);
+                    i += escape ? 2 : 0;
                 }
+                return encoding.GetString(bytes.ToArray());
             });
         }
     }

@@ -632,6 +632,10 @@ namespace norrefen.Views
                         {
                             forwardattach.FilePath = attach.FilePath;
                         }
+                        else if (attach.FilePath.StartsWith("clt_uuid"))
+                        {
+                            forwardattach.FilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + attach.FilePath;
+                        }
                         else
                         {
                             forwardattach.FilePath = NorrefenGlobals.AgentIncomingPath() + "\\" + attach.FilePath;

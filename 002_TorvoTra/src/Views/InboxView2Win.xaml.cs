@@ -478,6 +478,10 @@ namespace norrefen.Views
                         if (fullPath != "") { 
                             attach2.FilePath = attach.FilePath;
                         }
+                        else if (attach.FilePath.StartsWith("clt_uuid"))
+                        {
+                            attach2.FilePath = IncomingFilePath(NorrefenGlobals.ClientPath(), attach.FilePath);
+                        }
                         else
                         {
                             attach2.FilePath = NorrefenGlobals.AgentIncomingPath() + "\\" + attach.FilePath;

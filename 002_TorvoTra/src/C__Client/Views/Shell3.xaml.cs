@@ -468,16 +468,7 @@ namespace norrefen
             {
                 if (_allProfileRepository == null) _allProfileRepository = new ProfileRepository();
 
-                List<Profile> allProfiles = _allProfileRepository.FindAll();
-
-                if (allProfiles.Count() >= 1)
-                {
-                    _UserProfile = allProfiles.ElementAt(0);
-                }
-                else
-                {
-                    _UserProfile = new Profile();
-                }
+                _UserProfile = _appPresenter.MyProfile;
 
                 if (_UserProfile != null)
                 {

@@ -411,7 +411,7 @@ namespace norrefen.Views
             HttpWebResponse response = null;
             int ret = -1;
 
-            string url = "https://butler.net.example:8443/SIE/rstm/ValidateUser";
+            string url = norrefen.Properties.Settings.Default.AccountServiceUrl + "/SIE/rstm/ValidateUser";
             url = url + "?norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty);
 
             try
@@ -745,7 +745,7 @@ namespace norrefen.Views
             HttpWebResponse response = null;
             getSHA1(txtPassword1.Password);
 
-            string url = "https://butler.net.example:8443/SIE/rstm/CreateUser";
+            string url = norrefen.Properties.Settings.Default.AccountServiceUrl + "/SIE/rstm/CreateUser";
 
             try
             {
@@ -839,7 +839,7 @@ namespace norrefen.Views
             int ret = -1;
             getSHA1(password);
 
-            string url = "https://butler.net.example:8443/SIE/rstm/ValidateUser";
+            string url = norrefen.Properties.Settings.Default.AccountServiceUrl + "/SIE/rstm/ValidateUser";
             url = url + "?norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty);
 
             try
@@ -1112,7 +1112,7 @@ namespace norrefen.Views
         {
             HttpWebRequest request = null;
             HttpWebResponse response = null;
-            string url = "http://butler.net.example:8080/SIE/rstm/UserExists";
+            string url = norrefen.Properties.Settings.Default.UserExistsServiceUrl + "/SIE/rstm/UserExists";
 
             int ret = 0;
 

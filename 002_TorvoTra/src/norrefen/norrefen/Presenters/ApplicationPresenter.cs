@@ -56,6 +56,8 @@ namespace norrefen.Presenters
             _sentRepository = sentRepository;
             _inboxRepository = inboxRepository;
             _profile = _profileRepository.FindAll().FirstOrDefault() ?? new Profile();
+            // the Outgoing composer stays closed until a message is opened in it
+            view.CloseOutboxView();
         }
 
         #region Properties
@@ -71,6 +73,12 @@ namespace norrefen.Presenters
         }
 
         public string UserAcknowledgmentText { get; set; }
+
+        // the one profile of the user, shared with Shell3
+        public Profile MyProfile
+        {
+            get { return _profile; }
+        }
 
         public List<Contact> ContactList
         {
@@ -352,8 +360,10 @@ namespace norrefen.Presenters
                 start.CreateNoWindow = true;
                 start.RedirectStandardOutput = true;
                 start.RedirectStandardError = true;
-                Process agent = new Process { StartInfo = start };
+                Process agent = new Process { StartInfo = start, EnableRaisingEvents = true };
+                agent.Exited += (sender, e) => ConnectionStatus = "You are : Disconnected.";
                 agent.Start();
+                ConnectionStatus = "You are : Connecting... ";
                 dbg.AgentProcess = agent;
                 dbg.Show(start.FileName + " " + start.Arguments, "Agent started");
                 // at startup Shell3 begins reading its output; a restart later reads it here

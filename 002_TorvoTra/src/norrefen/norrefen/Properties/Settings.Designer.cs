@@ -147,5 +147,23 @@ namespace norrefen.Properties {
                 return ((string)(this["UpdateFileName"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://butler.net.example:8443")]
+        public string AccountServiceUrl {
+            get {
+                return ((string)(this["AccountServiceUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://butler.net.example:8080")]
+        public string UserExistsServiceUrl {
+            get {
+                return ((string)(this["UserExistsServiceUrl"]));
+            }
+        }
     }
 }

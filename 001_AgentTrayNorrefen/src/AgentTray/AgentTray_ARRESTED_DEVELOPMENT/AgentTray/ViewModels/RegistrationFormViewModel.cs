@@ -21,7 +21,7 @@ namespace AgentTrayNorrefen.ViewModels
     {
         #region Private fields
         private readonly ProfileRepository profileRepository = new ProfileRepository();
-        private readonly Regex emailRegex = new Regex(@"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+(?:[A-Z]{2}|aero|asia|biz|cat|com|coop|edu|gov|info|int|jobs|mil|mobi|museum|name|net|org|pro|tel|travel|xxx)\b");
+        private readonly Regex emailRegex = new Regex(@"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+(?:[A-Z]{2}|aero|asia|biz|cat|com|coop|edu|gov|info|int|jobs|mil|mobi|museum|name|net|org|pro|tel|travel|xxx)\b", RegexOptions.IgnoreCase);
         private string agentProcessName = string.Empty;
         private string confirmedPassword = string.Empty;
         private string firstName = string.Empty;
@@ -651,7 +651,7 @@ namespace AgentTrayNorrefen.ViewModels
             ValidateAccount();
             if (!ShowLoginValidationError)
             {
-                SaveProfile();
+                SaveProfile(false);
                 WriteAgentSettings(false);
                 RegistrationFormCloseCode = RegistrationFormCloseCode.Login;
                 mainWindow.CloseRegistrationWindow();
@@ -705,7 +705,7 @@ namespace AgentTrayNorrefen.ViewModels
             CreateUser();
             if (!ShowRegistrationValidationError)
             {
-                SaveProfile();
+                SaveProfile(true);
                 WriteAgentSettings(true);
                 RegistrationFormCloseCode = RegistrationFormCloseCode.Register;
                 mainWindow.CloseRegistrationWindow();
@@ -715,16 +715,19 @@ namespace AgentTrayNorrefen.ViewModels
         /// <summary>
         /// This method creates or saves the profile
         /// </summary>
-        private void SaveProfile()
+        /// <param name="userRegistrationData">Indicates whether to use the registration data</param>
+        private void SaveProfile(bool userRegistrationData)
         {
             try
             {
+                var username = userRegistrationData ? RegistrationUsername : LoginUsername;
+                var password = userRegistrationData ? RegistrationPassword : LoginPassword;
                 if (currentProfile == null)
                 {
                     currentProfile = new Profile();
                 }
 
-                currentProfile.PrimaryEmail = RegistrationUsername;
+                currentProfile.PrimaryEmail = username;
                 if (string.IsNullOrEmpty(currentProfile.Id))
                 {
                     currentProfile.Id = Guid.NewGuid().ToString();
@@ -732,10 +735,10 @@ namespace AgentTrayNorrefen.ViewModels
 
                 currentProfile.FirstName = FirstName;
                 currentProfile.LastName = LastName;
-                currentProfile.PrimaryEmail = string.Format("{0}@norrefen.net", RegistrationUsername);
-                currentProfile.UserCredentials.UserName = RegistrationUsername;
-                currentProfile.UserCredentials.Password = RegistrationPassword;
-                currentProfile.UserCredentials.PasswdMD5 = GetMD5(RegistrationPassword);
+                currentProfile.PrimaryEmail = string.Format("{0}@norrefen.net", username);
+                currentProfile.UserCredentials.UserName = username;
+                currentProfile.UserCredentials.Password = password;
+                currentProfile.UserCredentials.PasswdMD5 = GetMD5(password);
                 currentProfile.SecondaryEmail = SecondaryEmail;
                 profileRepository.Save(currentProfile);
             }
