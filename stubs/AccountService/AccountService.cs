@@ -81,7 +81,6 @@ namespace AccountService
 		private int CreateUser(Stream body, out string id)
 		{
 			XmlDocument doc = new XmlDocument();
-			doc.XmlResolver = null;
 			doc.Load(body);
 			id = (string)doc.CreateNavigator().Evaluate("string(/UserCreateParams/norrefenId/@id)");
 			string password = (string)doc.CreateNavigator().Evaluate("string(/UserCreateParams/norrefenId)");
