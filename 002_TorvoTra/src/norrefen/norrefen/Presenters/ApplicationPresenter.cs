@@ -36,7 +36,6 @@ namespace norrefen.Presenters
         private readonly OutboxMessageRepository _outboxRepository;
         private readonly SentMessageRepository _sentRepository;
         private readonly InboxMessageRepository _inboxRepository;
-        private readonly ContactRepository _contactRepository = new ContactRepository();
         private readonly ProfileRepository _profileRepository = new ProfileRepository();
         private readonly Profile _profile;
         private string _connectionStatus;
@@ -82,7 +81,7 @@ namespace norrefen.Presenters
 
         public List<Contact> ContactList
         {
-            get { return _contactRepository.FindAll(); }
+            get { return new ContactRepository().FindAll(); }
         }
 
         public string MyBirthDate
@@ -656,7 +655,9 @@ namespace norrefen.Presenters
         {
             try
             {
-                Process.Start("ContactManager.exe");
+                Process manager = new Process { StartInfo = new ProcessStartInfo("ContactManager.exe"), EnableRaisingEvents = true };
+                manager.Exited += (sender, e) => OnPropertyChanged("ContactList");
+                manager.Start();
             }
             catch (Exception exc)
             {
