@@ -1,6 +1,9 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using SharpUpnp;
 using Xunit;
 
@@ -61,6 +64,38 @@ namespace Norrefen.Tests
 			Assert.Equal(714, response.ErrorCode);
 			Assert.Equal("NoSuchEntryInArray", response.ErrorDescription);
 			Assert.Null(response.Value);
+		}
+
+		[Fact]
+		public void AnswerLongerThanOneReadAndSentInPartsIsReadWhole()
+		{
+			UpnpNatDevice device = Discover();
+			router.Stop();
+			TcpListener slow = new TcpListener(device.EndPoint);
+			slow.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+			slow.Start();
+			Task peer = Task.Run(() =>
+			{
+				using (TcpClient client = slow.AcceptTcpClient())
+				using (NetworkStream stream = client.GetStream())
+				{
+					byte[] buffer = new byte[4096];
+					string request = string.Empty;
+					while (!request.EndsWith("</s:Envelope>"))
+					{
+						request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
+					}
+					string body = "<?xml version=\"1.0\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><u:GetExternalIPAddressResponse xmlns:u=\"" + device.ServiceType + "\"><NewExternalIPAddress>203.0.113.9</NewExternalIPAddress></u:GetExternalIPAddressResponse></s:Body>" + new string(' ', 1500) + "</s:Envelope>";
+					byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+					stream.Write(answer, 0, 1200);
+					Thread.Sleep(1000);
+					stream.Write(answer, 1200, answer.Length - 1200);
+				}
+			});
+			UpnpResponse response;
+			Assert.Equal(IPAddress.Parse("203.0.113.9"), device.GetPublicIPAddress(out response));
+			peer.Wait();
+			slow.Stop();
 		}
 
 		[Fact]

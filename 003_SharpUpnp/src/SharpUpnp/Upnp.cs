@@ -84,6 +84,7 @@ namespace SharpUpnp
 					//No device found, try again
 				}
 			}
+			socket.Close();
 
 			List<UpnpNatDevice> devices = new List<UpnpNatDevice>();
 

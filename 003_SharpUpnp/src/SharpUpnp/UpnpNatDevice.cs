@@ -181,13 +181,13 @@ namespace SharpUpnp
 		private void CheckArguments(IPAddress address, int port)
 		{
 			if (address == null ||
-				address == IPAddress.None ||
-				address == IPAddress.Loopback ||
-				address == IPAddress.Any ||
-				address == IPAddress.Broadcast ||
-				address == IPAddress.IPv6Any ||
-				address == IPAddress.IPv6Loopback ||
-				address == IPAddress.IPv6None)
+				address.Equals(IPAddress.None) ||
+				address.Equals(IPAddress.Loopback) ||
+				address.Equals(IPAddress.Any) ||
+				address.Equals(IPAddress.Broadcast) ||
+				address.Equals(IPAddress.IPv6Any) ||
+				address.Equals(IPAddress.IPv6Loopback) ||
+				address.Equals(IPAddress.IPv6None))
 			{
 				throw new ArgumentException("The IP Address isn't valid");
 			}
@@ -233,16 +233,17 @@ namespace SharpUpnp
 								break;
 							}
 						}
+
+						int end = builder.ToString().IndexOf("\r\n\r\n");
+						if (end >= 0)
+						{
+							lenght -= read - (end + 4);
+						}
 					}
 
 					System.Threading.Thread.Sleep(500);
 
-					if (lenght > 0 && stream.DataAvailable)
-					{
-						builder.Length = 0;
-					}
-
-					while (lenght > 0 && stream.DataAvailable)
+					while (lenght > 0 && read > 0)
 					{
 						Array.Clear(bytes, 0, bytes.Length);
 						read = stream.Read(bytes, 0, bytes.Length);
