@@ -83,6 +83,11 @@ namespace Norrefen.Tests
             // deleted on the server: the next download brings nothing new
             Assert.Equal(0, new POP3Repository(pop3State).SyncPOP3Repository5(false));
             Assert.Single(new POP3Repository(pop3State).FindAll());
+
+            // an encoded word that does not decode is shown as it came
+            Assert.Equal(0, new WPFEmailer { From = Me, To = Me, Subject = "=?utf-8?B?w6Q?= och mer", Body = "x" }.SendEmail());
+            Assert.Equal(0, new POP3Repository(pop3State).SyncPOP3Repository5(false));
+            Assert.Equal("=?utf-8?B?w6Q?= och mer", new POP3Repository(pop3State).FindAll().Last().Subject);
         }
 
         [Fact]

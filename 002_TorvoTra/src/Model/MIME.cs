@@ -55,7 +55,7 @@ namespace norrefen.Model
         /// </summary>
         public static MIME_branch Parse(string raw)
         {
-            raw = raw.Replace("\r\n", "\n");
+            raw = "\n" + raw.Replace("\r\n", "\n");
             int split = raw.IndexOf("\n\n");
             string head = split < 0 ? raw : raw.Substring(0, split);
             string body = split < 0 ? "" : raw.Substring(split + 2);
@@ -188,9 +188,17 @@ namespace norrefen.Model
             text = Regex.Replace(text, @"\?=\s+=\?", "?==?");
             return Regex.Replace(text, @"=\?([^?]+)\?([BbQq])\?([^?]*)\?=", m =>
             {
-                byte[] data = m.Groups[2].Value.ToUpper() == "B"
-                    ? Convert.FromBase64String(m.Groups[3].Value)
-                    : QuotedPrintable(m.Groups[3].Value, true);
+                byte[] data;
+                try
+                {
+                    data = m.Groups[2].Value.ToUpper() == "B"
+                        ? Convert.FromBase64String(m.Groups[3].Value)
+                        : QuotedPrintable(m.Groups[3].Value, true);
+                }
+                catch (FormatException)
+                {
+                    return m.Value;
+                }
                 return Charset(m.Groups[1].Value).GetString(data);
             });
         }

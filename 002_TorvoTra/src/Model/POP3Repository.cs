@@ -188,9 +188,9 @@ namespace norrefen.Model
                 XmlDocument package = new XmlDocument();
                 package.XmlResolver = null;
                 package.Load(path);
-                string fileName = package.InnerText.Substring(1);
+                string fileName = Path.GetFileName(package.InnerText.Substring(1));
                 string id = package.GetElementsByTagName("package")[0].Attributes[0].Value;
-                string agentName = "urn_uuid_" + id.Substring(9);
+                string agentName = "urn_uuid_" + Path.GetFileName(id.Substring(9));
 
                 string clientFile = Path.Combine(NorrefenGlobals.ClientPath(), "incoming", agentName);
                 string mediaFile = Path.Combine(NorrefenGlobals.AgentMediaRoot(), "incoming", agentName);

@@ -32,6 +32,9 @@ namespace norrefen.Model
             catch (Exception exc)
             {
                 dbg.Show(exc.ToString(), "Failed to load " + _path);
+                // kept aside, as the next Save writes over the file
+                if (exc is InvalidOperationException)
+                    File.Copy(_path, _path + ".unreadable", true);
             }
         }
 

@@ -55,10 +55,10 @@ namespace norrefen.Presenters
             if (IsWin == 1)
             {
                 MsgWinPresenter.LastSendSuccessful = true;
-                if (AttachmentList.Count > 0)
+                if (AttachmentList != null && AttachmentList.Count > 0)
                     MsgWinPresenter.SaveToOutbox(AttachmentList);
                 else
-                    MsgWinPresenter.SaveToSent(AttachmentList);
+                    MsgWinPresenter.SaveToSent(AttachmentList ?? new List<AttachmentMeta>());
             }
             return 0;
         }
