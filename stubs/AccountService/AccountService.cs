@@ -6,8 +6,10 @@
 // Usage: AccountService <port> [invite code]
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Net;
+using System.Web;
 using System.Xml;
 
 namespace AccountService
@@ -64,9 +66,10 @@ namespace AccountService
 						status = CreateUser(request.InputStream, out id);
 						created = " norrefenId=" + id;
 						break;
-					case "GET /SIE/rstm/ValidateUser":
+					case "POST /SIE/rstm/ValidateUser":
+						NameValueCollection form = HttpUtility.ParseQueryString(new StreamReader(request.InputStream).ReadToEnd());
 						string password;
-						status = accounts.TryGetValue(id, out password) && password == request.QueryString["password"] ? OK : REFUSED;
+						status = accounts.TryGetValue(form["norrefenId"] ?? string.Empty, out password) && password == form["password"] ? OK : REFUSED;
 						break;
 					default:
 						status = 404;

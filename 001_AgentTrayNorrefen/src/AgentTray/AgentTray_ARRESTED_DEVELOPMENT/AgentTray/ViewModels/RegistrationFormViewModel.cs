@@ -101,7 +101,9 @@ namespace AgentTrayNorrefen.ViewModels
                          !validInviteCode ||
                          ShowRegistrationValidationError ||
                          string.IsNullOrEmpty(RegistrationPassword) ||
-                         string.IsNullOrEmpty(SecondaryEmail));
+                         RegistrationPassword != ConfirmedPassword ||
+                         string.IsNullOrEmpty(SecondaryEmail) ||
+                         !emailRegex.IsMatch(SecondaryEmail));
             }
         }
 
@@ -619,14 +621,14 @@ namespace AgentTrayNorrefen.ViewModels
         /// Method for getting an MD5 hash value for GPB adapter authentication
         /// </summary>
         /// <param name="text">The text to be hashed</param>
-        /// <returns>The MD5 hash of the registration password</returns>
+        /// <returns>The MD5 hash of the text</returns>
         private string GetMD5(string text)
         {
             var hash = string.Empty;
             try
             {
                 var md5 = new MD5CryptoServiceProvider();
-                var hashText = BitConverter.ToString(md5.ComputeHash(Encoding.ASCII.GetBytes(RegistrationPassword))).ToLower().Replace("-", "");
+                var hashText = BitConverter.ToString(md5.ComputeHash(Encoding.ASCII.GetBytes(text))).ToLower().Replace("-", "");
 
                 hash = hashText;
             }
@@ -653,8 +655,11 @@ namespace AgentTrayNorrefen.ViewModels
             {
                 SaveProfile(false);
                 WriteAgentSettings(false);
-                RegistrationFormCloseCode = RegistrationFormCloseCode.Login;
-                mainWindow.CloseRegistrationWindow();
+                if (!ShowLoginValidationError)
+                {
+                    RegistrationFormCloseCode = RegistrationFormCloseCode.Login;
+                    mainWindow.CloseRegistrationWindow();
+                }
             }
         }
 
@@ -707,8 +712,11 @@ namespace AgentTrayNorrefen.ViewModels
             {
                 SaveProfile(true);
                 WriteAgentSettings(true);
-                RegistrationFormCloseCode = RegistrationFormCloseCode.Register;
-                mainWindow.CloseRegistrationWindow();
+                if (!ShowRegistrationValidationError)
+                {
+                    RegistrationFormCloseCode = RegistrationFormCloseCode.Register;
+                    mainWindow.CloseRegistrationWindow();
+                }
             }
         }
 
@@ -745,6 +753,9 @@ namespace AgentTrayNorrefen.ViewModels
             catch (Exception exception)
             {
                 Logger.LogMessage(GetType().ToString(), "SaveProfile", LogVerbosity.Error, string.Format("exception message = {0}", exception.ToString()));
+                ValidationError = string.Format("Your settings could not be saved: {0}", exception.Message);
+                ShowLoginValidationError = !userRegistrationData;
+                ShowRegistrationValidationError = userRegistrationData;
             }
         }
 
@@ -755,18 +766,26 @@ namespace AgentTrayNorrefen.ViewModels
         {
             HttpWebRequest request = null;
             HttpWebResponse httpWebResponse = null;
-            var norrefenUrl = string.Format("{0}://{1}:{2}/SIE/rstm/ValidateUser?norrefenId={3}&password={4}",
+            var norrefenUrl = string.Format("{0}://{1}:{2}/SIE/rstm/ValidateUser",
                                          Settings.Default.ValidateUserTransport,
                                          Settings.Default.ValidateUserNode,
-                                         Settings.Default.ValidateUserTcpPort,
+                                         Settings.Default.ValidateUserTcpPort);
+            var body = Encoding.UTF8.GetBytes(string.Format("norrefenId={0}&password={1}",
                                          Uri.EscapeDataString(LoginUsername ?? string.Empty),
-                                         Uri.EscapeDataString(LoginPassword ?? string.Empty));
+                                         Uri.EscapeDataString(LoginPassword ?? string.Empty)));
             ValidationError = string.Empty;
             ShowLoginValidationError = false;
             ShowRegistrationValidationError = false;
             try
             {
                 request = WebRequest.Create(norrefenUrl) as HttpWebRequest;
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                using (var stream = request.GetRequestStream())
+                {
+                    stream.Write(body, 0, body.Length);
+                }
+
                 httpWebResponse = request.GetResponse() as HttpWebResponse;
                 if ((int)httpWebResponse.StatusCode != Settings.Default.SUCCESSFUL_USER_VALIDATION)
                 {
@@ -987,6 +1006,9 @@ namespace AgentTrayNorrefen.ViewModels
             catch (Exception exception)
             {
                 Logger.LogMessage(GetType().ToString(), "WriteAgentSettings", LogVerbosity.Error, string.Format("exception message = {0}", exception.ToString()));
+                ValidationError = string.Format("Your settings could not be saved: {0}", exception.Message);
+                ShowLoginValidationError = !userRegistrationData;
+                ShowRegistrationValidationError = userRegistrationData;
             } 
         }
 

@@ -39,6 +39,7 @@ namespace AgentTrayNorrefen.Infrastructure
                 catch (Exception)
                 {
                     retryCounter++;
+                    System.Threading.Thread.Sleep(100);
                 }
             }
         }
