@@ -63,9 +63,10 @@ namespace norrefen {
             Process logMonitorProc = new Process();
 
             logMonitorProc.StartInfo.FileName = logMonitor;
-            logMonitorProc.StartInfo.Arguments = " " + NorrefenGlobals.AgentPath() + @"\ScaylAgent.log";
+            logMonitorProc.StartInfo.Arguments = " \"" + NorrefenGlobals.AgentPath() + @"\ScaylAgent.log" + "\"";
 
             logMonitorProc.Start();
+            logMonitorProc.Dispose();
         }
 
         private void Feedback_Click(object sender, RoutedEventArgs e) {
@@ -122,12 +123,12 @@ namespace norrefen {
                     packageFile.Load(selectedFile);
                     string scyFileName = string.Empty;
                     string fileName = packageFile.InnerText.ToString();
-                    fileName = fileName.Substring(1, fileName.Length - 1);
+                    fileName = Path.GetFileName(fileName.Substring(1, fileName.Length - 1));
 
                     XmlNodeList nodes = packageFile.GetElementsByTagName("package");
                     scyFileName = nodes[0].Attributes[0].Value.ToString();
-                    scyFileName = "urn_uuid_" + scyFileName.Substring(9, 
-                        scyFileName.Length - 9);
+                    scyFileName = "urn_uuid_" + Path.GetFileName(scyFileName.Substring(9, 
+                        scyFileName.Length - 9));
 
                     String incomingFName = NorrefenGlobals.ClientPath() + 
                         @"\incoming\" + scyFileName;

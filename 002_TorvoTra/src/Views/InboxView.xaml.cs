@@ -40,20 +40,19 @@ namespace norrefen.Views
             int bufferSize = short.MaxValue + 1;
             var buffer = new byte[bufferSize];
 
-            Stream src = File.OpenRead(InPath);
-            
-
-            var dest = new FileStream(OutPath, FileMode.Create);
-
-            while (true)
+            using (Stream src = File.OpenRead(InPath))
+            using (var dest = new FileStream(OutPath, FileMode.Create))
             {
-                int len = src.Read(buffer, 0, buffer.Length);
-                if (len <= 0) break;
-                dest.Write(buffer, 0, len);
+                while (true)
+                {
+                    int len = src.Read(buffer, 0, buffer.Length);
+                    if (len <= 0) break;
+                    dest.Write(buffer, 0, len);
+                }
+                src.Close();
+                dest.Flush();
+                dest.Close();
             }
-            src.Close();
-            dest.Flush();
-            dest.Close();
         }
 
         public ObservableCollection<string> FilesAttached
@@ -85,7 +84,7 @@ namespace norrefen.Views
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                dbg.ShowUser(ex.Message, "Cannot save the attachment");
             }
 
 
@@ -161,9 +160,12 @@ namespace norrefen.Views
             {
                 _filePath = attachmentButton.DataContext as string;
             }
+            string rawLocation = _filePath;
             _filePath = AskUserForSaveAsPath(_filePath);
-            MIME_attachment att = new MIME_attachment();
-            SaveAttachment(_filePath, ((MIME_branch)att).Body);
+            if (_filePath != rawLocation)
+            {
+                SaveAttachment(_filePath, rawLocation);
+            }
 
         }
         #endregion
@@ -185,7 +187,7 @@ namespace norrefen.Views
         private void reply_Click(object sender, RoutedEventArgs e)
         {
 
-            MessageMeta receivedmessage= sender as MessageMeta;
+            MessageMeta receivedmessage= Presenter.Message;
 
             MessageMeta newmessage = new MessageMeta();
 
@@ -203,12 +205,12 @@ namespace norrefen.Views
         private void reply_all_Click(object sender, RoutedEventArgs e)
         {
 
-            MessageMeta receivedmessage = sender as MessageMeta;
+            MessageMeta receivedmessage = Presenter.Message;
 
             MessageMeta newmessage = new MessageMeta();
 
             newmessage.From = NorrefenGlobals.SMTPUser();
-            newmessage.To = receivedmessage.From + receivedmessage.To;
+            newmessage.To = receivedmessage.From + ";" + receivedmessage.To;
             newmessage.CC = receivedmessage.CC;
             newmessage.Subject = "Re:" + receivedmessage.Subject;
             newmessage.Body = "\n\n______________________________________________\n" + receivedmessage.Body;
@@ -222,7 +224,7 @@ namespace norrefen.Views
         {
             try
             {
-                MessageMeta receivedmessage = sender as MessageMeta;
+                MessageMeta receivedmessage = Presenter.Message;
 
                 MessageMeta newmessage = new MessageMeta();
 
@@ -234,7 +236,7 @@ namespace norrefen.Views
 
                     foreach (AttachmentMeta attach in receivedmessage.Attachments) {
                         AttachmentMeta attach2 = new AttachmentMeta();
-                        attach2.FilePath = NorrefenGlobals.AgentIncomingPath() + "\\" + attach.FilePath;
+                        attach2.FilePath = IncomingFilePath(NorrefenGlobals.AgentPath(), attach.FilePath);
                         attach2.size = attach.size;
                         newmessage.Attachments.Add(attach2);
                     }

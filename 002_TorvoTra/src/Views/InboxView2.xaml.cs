@@ -78,20 +78,22 @@ namespace norrefen.Views
         public static void CopyStream(string InPath, string OutPath)
         {
             byte[] buffer = new byte[0x8000];
-            Stream inStream = File.OpenRead(InPath);
-            Stream outStream = new FileStream(OutPath, FileMode.Create);
-            while (true)
+            using (Stream inStream = File.OpenRead(InPath))
+            using (Stream outStream = new FileStream(OutPath, FileMode.Create))
             {
-                int toRead = inStream.Read(buffer, 0, buffer.Length);
-                if (toRead <= 0)
+                while (true)
                 {
-                    break;
+                    int toRead = inStream.Read(buffer, 0, buffer.Length);
+                    if (toRead <= 0)
+                    {
+                        break;
+                    }
+                    outStream.Write(buffer, 0, toRead);
                 }
-                outStream.Write(buffer, 0, toRead);
+                inStream.Close();
+                outStream.Flush();
+                outStream.Close();
             }
-            inStream.Close();
-            outStream.Flush();
-            outStream.Close();
         }
         public void SaveAttachment(string SaveAsfilePath, string RawLocation)
         {
@@ -101,7 +103,7 @@ namespace norrefen.Views
             }
             catch (Exception e)
             {
-                e.ToString();
+                dbg.ShowUser(e.Message, "Cannot save the attachment");
             }
         }
         public void ContextMenuOpenAttachment(object sender, RoutedEventArgs e)
@@ -121,11 +123,11 @@ namespace norrefen.Views
             FilePath = selItem.FilePath;
             try
             {
-                if (FilePath.Substring(0, 8) == "urn_uuid")
+                if (FilePath.StartsWith("urn_uuid"))
                 {
                     usefilePath = NorrefenGlobals.AgentPath() + "\\incoming\\" + FilePath;
                 }
-                else if (FilePath.Substring(0, 8) == "clt_uuid")
+                else if (FilePath.StartsWith("clt_uuid"))
                 {
                     usefilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + FilePath;
                 }
@@ -149,7 +151,7 @@ namespace norrefen.Views
                     }
                     else
                     {
-                        FilePath = FilePath.Substring(46, FilePath.Length-46);
+                        FilePath = usefilePath == FilePath ? FilePath : FilePath.Substring(46, FilePath.Length - 46);
                         dbg.ShowUser("File " + FilePath + " has not arrived yet ", "Cannot open/view/play the file yet");
                     }
                 }
@@ -165,7 +167,8 @@ namespace norrefen.Views
             {
                 return;
             }
-            var vItem = e.OriginalSource as AttachmentMeta;
+            var source = e.OriginalSource as FrameworkElement;
+            var vItem = source != null ? source.DataContext as AttachmentMeta : e.OriginalSource as AttachmentMeta;
             if (vItem == null)
             {
                 return;
@@ -176,11 +179,11 @@ namespace norrefen.Views
             string usefilePath = "";
             try
             {
-                if (FilePath.Substring(0, 8) == "urn_uuid")
+                if (FilePath.StartsWith("urn_uuid"))
                 {
                     usefilePath = NorrefenGlobals.AgentPath() + "\\incoming\\" + FilePath;
                 }
-                else if (FilePath.Substring(0, 8) == "clt_uuid")
+                else if (FilePath.StartsWith("clt_uuid"))
                 {
                     usefilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + FilePath;
                 }
@@ -194,17 +197,17 @@ namespace norrefen.Views
                 }
                 if (usefilePath != "")
                 {
+                    FilePath = usefilePath == FilePath ? FilePath : FilePath.Substring(46, FilePath.Length - 46);
                     if (File.Exists(usefilePath))
                     {
-                        Process p = new Process();
-                        string s = "Explorer.exe";
-                        p.StartInfo.FileName = s;
-                        p.StartInfo.Arguments = "\"" + usefilePath + "\"";
-                        p.Start();
+                        _filePath = AskUserForSaveAsPath(FilePath);
+                        if (_filePath != FilePath)
+                        {
+                            SaveAttachment(_filePath, usefilePath);
+                        }
                     }
                     else
                     {
-                        FilePath = FilePath.Substring(46, FilePath.Length - 46);
                         dbg.ShowUser("File " + FilePath + " has not arrived yet ", "Cannot open/view/play the file yet"); 
                     }
                 }
@@ -229,11 +232,11 @@ namespace norrefen.Views
                 string FilePath = fullFilePath.FilePath;
                 try
                 {
-                    if (FilePath.Substring(0, 8) == "urn_uuid")
+                    if (FilePath.StartsWith("urn_uuid"))
                     {
                         usefilePath = NorrefenGlobals.AgentPath() + "\\incoming\\" + FilePath;
                     }
-                    else if (FilePath.Substring(0, 8) == "clt_uuid")
+                    else if (FilePath.StartsWith("clt_uuid"))
                     {
                         usefilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + FilePath;
                     }
@@ -257,7 +260,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            FilePath = FilePath.Substring(46, FilePath.Length - 46);
+                            FilePath = usefilePath == FilePath ? FilePath : FilePath.Substring(46, FilePath.Length - 46);
                             dbg.ShowUser("File " + FilePath + " has not arrived yet ", "Cannot open/view/play the file yet"); 
                         }
                     }
@@ -283,11 +286,11 @@ namespace norrefen.Views
                 string FilePath = fullFilePath.FilePath;
                 try
                 {
-                    if (FilePath.Substring(0, 8) == "urn_uuid")
+                    if (FilePath.StartsWith("urn_uuid"))
                     {
                         usefilePath = NorrefenGlobals.AgentPath() + "\\incoming\\" + FilePath;
                     }
-                    else if (FilePath.Substring(0, 8) == "clt_uuid")
+                    else if (FilePath.StartsWith("clt_uuid"))
                     {
                         usefilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + FilePath;
                     }
@@ -311,7 +314,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            FilePath = FilePath.Substring(46, FilePath.Length - 46);
+                            FilePath = usefilePath == FilePath ? FilePath : FilePath.Substring(46, FilePath.Length - 46);
                             dbg.ShowUser("File " + FilePath + " has not arrived yet ", "Cannot open/view/play the file yet"); 
                         }
                     }
@@ -338,11 +341,11 @@ namespace norrefen.Views
                 string FilePath = fullFilePath.FilePath;
                 try
                 {
-                    if (FilePath.Substring(0, 8) == "urn_uuid")
+                    if (FilePath.StartsWith("urn_uuid"))
                     {
                         usefilePath = NorrefenGlobals.AgentPath() + "\\incoming\\" + FilePath;
                     }
-                    else if (FilePath.Substring(0, 8) == "clt_uuid")
+                    else if (FilePath.StartsWith("clt_uuid"))
                     {
                         usefilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + FilePath;
                     }
@@ -366,7 +369,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            FilePath = FilePath.Substring(46, FilePath.Length - 46);
+                            FilePath = usefilePath == FilePath ? FilePath : FilePath.Substring(46, FilePath.Length - 46);
                             dbg.ShowUser("File " + FilePath + " has not arrived yet ", "Cannot open/view/play the file yet"); 
                         }
                     }
@@ -392,7 +395,7 @@ namespace norrefen.Views
             string usefilePath = string.Empty;
             AttachmentMeta selItem = vItem.DataContext as AttachmentMeta;
             FilePath = selItem.FilePath;
-            if (FilePath.Substring(0, 8) == "urn_uuid")
+            if (FilePath.StartsWith("urn_uuid"))
             {
                 usefilePath = NorrefenGlobals.AgentPath() + "\\incoming\\" + FilePath;
                 FilePath = FilePath.Substring(46, FilePath.Length - 46);
@@ -409,7 +412,7 @@ namespace norrefen.Views
                     dbg.ShowUser("File " + FilePath + " has not arrived yet ", "Cannot open/view/play the file yet"); 
                 }
             }
-            else if (FilePath.Substring(0, 8) == "clt_uuid")
+            else if (FilePath.StartsWith("clt_uuid"))
             {
                 usefilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + FilePath;
                 FilePath = FilePath.Substring(46, FilePath.Length - 46);
@@ -453,7 +456,7 @@ namespace norrefen.Views
             AttachmentMeta selItem = button.DataContext as AttachmentMeta;
             string FilePath = selItem.FilePath;
             string usefilePath = string.Empty;
-            if (FilePath.Substring(0, 8) == "urn_uuid")
+            if (FilePath.StartsWith("urn_uuid"))
             {
                 usefilePath = NorrefenGlobals.AgentPath() + "\\incoming\\" + FilePath;
                 FilePath = FilePath.Substring(46, FilePath.Length-46);
@@ -470,7 +473,7 @@ namespace norrefen.Views
                     dbg.ShowUser("File " + FilePath + " has not arrived yet ", "Cannot open/view/play the file yet"); 
                 }
             }
-            else if (FilePath.Substring(0, 8) == "clt_uuid")
+            else if (FilePath.StartsWith("clt_uuid"))
             {
                 usefilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + FilePath;
                 FilePath = FilePath.Substring(46, FilePath.Length - 46);
@@ -584,18 +587,25 @@ namespace norrefen.Views
             {
                 return;
             }
-            MessageMeta m = Presenter.Message;
-            MessageMeta reply = new MessageMeta();
-            reply.From = NorrefenGlobals.SMTPUser();
-            reply.To = ((m.From + ";") + m.To);
-            reply.CC = m.CC;
-            reply.Subject = ("Re:" + m.Subject);
-            DateTime date = Convert.ToDateTime(m.Date);
-            reply.Body = ((((("\n\n______________________________________________\nOn " + date.ToString("G"))
-                        + " ")
-                        + (m.From.ToString() + " wrote:\n"))
-                        + m.Body));
-            this.Presenter.reply_all(reply);
+            try
+            {
+                MessageMeta m = Presenter.Message;
+                MessageMeta reply = new MessageMeta();
+                reply.From = NorrefenGlobals.SMTPUser();
+                reply.To = ((m.From + ";") + m.To);
+                reply.CC = m.CC;
+                reply.Subject = ("Re:" + m.Subject);
+                DateTime date = Convert.ToDateTime(m.Date);
+                reply.Body = ((((("\n\n______________________________________________\nOn " + date.ToString("G"))
+                            + " ")
+                            + (m.From.ToString() + " wrote:\n"))
+                            + m.Body));
+                this.Presenter.reply_all(reply);
+            }
+            catch (Exception b)
+            {
+                dbg.Show(b.ToString(), "reply error");
+            }
         }
         private void forward_Click(object sender, RoutedEventArgs e)
         {
@@ -638,7 +648,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            forwardattach.FilePath = NorrefenGlobals.AgentIncomingPath() + "\\" + attach.FilePath;
+                            forwardattach.FilePath = NorrefenGlobals.AgentIncomingPath() + "\\" + Path.GetFileName(attach.FilePath);
                         }
                         forwardattach.size = attach.size;
                         // check if it exists:

@@ -99,17 +99,19 @@ namespace norrefen.Views
         {
             int bufferSize = short.MaxValue + 1;
             var buffer = new byte[bufferSize];
-            Stream src = File.OpenRead(InPath);
-            var dest = new FileStream(OutPath, FileMode.Create);
-            while (true)
+            using (Stream src = File.OpenRead(InPath))
+            using (var dest = new FileStream(OutPath, FileMode.Create))
             {
-                int len = src.Read(buffer, 0, buffer.Length);
-                if (len <= 0) break;
-                dest.Write(buffer, 0, len);
+                while (true)
+                {
+                    int len = src.Read(buffer, 0, buffer.Length);
+                    if (len <= 0) break;
+                    dest.Write(buffer, 0, len);
+                }
+                src.Close();
+                dest.Flush();
+                dest.Close();
             }
-            src.Close();
-            dest.Flush();
-            dest.Close();
         }
 
         public void SaveAttachment(string SaveAsfilePath, string RawLocation)
@@ -120,7 +122,7 @@ namespace norrefen.Views
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                dbg.ShowUser(ex.Message, "Cannot save the attachment");
             }
            
         }
@@ -158,11 +160,11 @@ namespace norrefen.Views
                 string filePath = attach.FilePath;
                 try
                 {
-                    if (filePath.Substring(0, 8) == "urn_uuid")
+                    if (filePath.StartsWith("urn_uuid"))
                     {
                         fullPath = IncomingFilePath(NorrefenGlobals.AgentPath(), filePath);
                     }
-                    else if (filePath.Substring(0, 8) == "clt_uuid")
+                    else if (filePath.StartsWith("clt_uuid"))
                     {
                         fullPath = IncomingFilePath(NorrefenGlobals.ClientPath(), filePath);
                     }
@@ -187,7 +189,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            filePath = filePath.Substring(46, filePath.Length - 46);
+                            filePath = fullPath == filePath ? filePath : filePath.Substring(46, filePath.Length - 46);
                             dbg.ShowUser("File " + filePath + " has not arrived yet ", "Cannot open/view/play the file yet");
 
                         }
@@ -212,11 +214,11 @@ namespace norrefen.Views
                 string filePath = attach.FilePath;
                 try
                 {
-                    if (filePath.Substring(0, 8) == "urn_uuid")
+                    if (filePath.StartsWith("urn_uuid"))
                     {
                         fullPath = IncomingFilePath(NorrefenGlobals.AgentPath(), filePath);
                     }
-                    else if (filePath.Substring(0, 8) == "clt_uuid")
+                    else if (filePath.StartsWith("clt_uuid"))
                     {
                         fullPath = IncomingFilePath(NorrefenGlobals.ClientPath(), filePath);
                     }
@@ -241,7 +243,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            filePath = filePath.Substring(46, filePath.Length - 46);
+                            filePath = fullPath == filePath ? filePath : filePath.Substring(46, filePath.Length - 46);
                             dbg.ShowUser("File " + filePath + " has not arrived yet ", "Cannot open/view/play the file yet");
 
                         }
@@ -266,11 +268,11 @@ namespace norrefen.Views
                 string filePath = attach.FilePath;
                 try
                 {
-                    if (filePath.Substring(0, 8) == "urn_uuid")
+                    if (filePath.StartsWith("urn_uuid"))
                     {
                         fullPath = IncomingFilePath(NorrefenGlobals.AgentPath(), filePath);
                     }
-                    else if (filePath.Substring(0, 8) == "clt_uuid")
+                    else if (filePath.StartsWith("clt_uuid"))
                     {
                         fullPath = IncomingFilePath(NorrefenGlobals.ClientPath(), filePath);
                     }
@@ -295,7 +297,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            filePath = filePath.Substring(46, filePath.Length - 46);
+                            filePath = fullPath == filePath ? filePath : filePath.Substring(46, filePath.Length - 46);
                             dbg.ShowUser("File " + filePath + " has not arrived yet ", "Cannot open/view/play the file yet");
 
                         }
@@ -327,7 +329,7 @@ namespace norrefen.Views
             string filePath = attach.FilePath;
             filePath = filePath.TrimEnd('\n');
             string fullPath = String.Empty;
-            if (filePath.Substring(0, 8) == "urn_uuid")
+            if (filePath.StartsWith("urn_uuid"))
             {
                 fullPath = IncomingFilePath(NorrefenGlobals.AgentPath(), filePath);
                 filePath = filePath.Substring(46, filePath.Length - 46);
@@ -347,7 +349,7 @@ namespace norrefen.Views
                 }
 
             }
-            else if (filePath.Substring(0, 8) == "clt_uuid")
+            else if (filePath.StartsWith("clt_uuid"))
             {
                 fullPath = IncomingFilePath(NorrefenGlobals.ClientPath(), filePath);
                 filePath = filePath.Substring(46, filePath.Length - 46);
@@ -411,13 +413,13 @@ namespace norrefen.Views
             else if (Presenter.InOut == 3)
             {
                 _applicationPresenter.DeleteFromSentRepo(Message);
-                if (_applicationPresenter.NextOutboxMessage != null)
+                if (_applicationPresenter.NextSentMessage != null)
                 {
-                    _applicationPresenter.OpenOutgoingMessageAsTab(_applicationPresenter.NextOutboxMessage);
+                    _applicationPresenter.OpenSentMessageAsTab(_applicationPresenter.NextSentMessage);
                 }
                 else
                 {
-                    _applicationPresenter.CloseOutboxMessageTab();
+                    _applicationPresenter.View.CloseSentboxView();
                 }
                 Close();
                 
@@ -484,7 +486,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            attach2.FilePath = NorrefenGlobals.AgentIncomingPath() + "\\" + attach.FilePath;
+                            attach2.FilePath = IncomingFilePath(NorrefenGlobals.AgentPath(), attach.FilePath);
                         }
                         attach2.size = attach.size;
 

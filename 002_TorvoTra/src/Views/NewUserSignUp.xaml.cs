@@ -3,6 +3,7 @@ namespace norrefen.Views {
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.IO;
     using System.Security.Cryptography;
     using System.Net;
     using System.Text;
@@ -172,10 +173,15 @@ namespace norrefen.Views {
             int dataResponse = -1;
 			string sayHi           = getSHA1(password);
 			string serverAddr    = @"https://accounts.example:8443/SIE/rstm/ValidateUser";
-			serverAddr          += "?norrefenId="+Uri.EscapeDataString(username ?? string.Empty)+"&password="+Uri.EscapeDataString(password ?? string.Empty);
 			
             try {
                 request = WebRequest.Create(serverAddr) as HttpWebRequest;
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                byte[] body = Encoding.UTF8.GetBytes("norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty));
+                using (Stream stream = request.GetRequestStream()) {
+                    stream.Write(body, 0, body.Length);
+                }
 
                 // cast the response to an HttpWebResponse so we can access data, if any
 
@@ -251,7 +257,7 @@ namespace norrefen.Views {
         private string getMD5(string text) {
             var strReturn = String.Empty;
             try {
-                byte[] textToHash = Encoding.ASCII.GetBytes(txtPassword1.Password);
+                byte[] textToHash = Encoding.ASCII.GetBytes(text);
                 var md5 = new MD5CryptoServiceProvider();
                 byte[] result = md5.ComputeHash(textToHash);
 
@@ -267,7 +273,7 @@ namespace norrefen.Views {
         private string getSHA1(string text) {
             var strReturn = String.Empty;
             try {
-                byte[] textToHash = Encoding.ASCII.GetBytes(txtPassword1.Password);
+                byte[] textToHash = Encoding.ASCII.GetBytes(text);
                 var sha1 = new SHA1CryptoServiceProvider();
                 byte[] result = sha1.ComputeHash(textToHash);
                 
@@ -481,7 +487,9 @@ namespace norrefen.Views {
         }
         public void ChangeImage(object sender, RoutedEventArgs e) {
             this.SelectImage();
-            this.DoSave();
+            if (_useNewAccount) {
+                this.DoSave();
+            }
         }
         public void SelectImage() {
             var path = this.AskUserForImagePath();

@@ -749,6 +749,7 @@ namespace norrefen
                 }
                 catch (System.Exception exc)
                 {
+                    inPOP3 = false;
                     dbg.Show(exc.ToString(), "TorvoTra error");
                 }
 
@@ -1303,6 +1304,7 @@ namespace norrefen
 
         private void CheckForAgentStatusFile(Object source, FileSystemEventArgs e)
         {
+            if (_appPresenter == null) return;
             String statusFilePath = System.IO.Path.Combine(watcher.Path, watcher.Filter);
 
             // see if we can get a process by the name that we are looking for
@@ -1342,7 +1344,7 @@ namespace norrefen
 
         private void agentProcess_Exited(object sender, EventArgs e)
         {
-            _appPresenter.ConnectionStatus = "You are : Disconnected.";
+            if (_appPresenter != null) _appPresenter.ConnectionStatus = "You are : Disconnected.";
         }
 
         private bool CheckForUpdates()
@@ -1638,11 +1640,14 @@ namespace norrefen
                             inTrans = true;
                             _appPresenter.UpdateTransmissionInfo(agentReady, false);
                             _appPresenter.UpdateSendTransmissionInfo2(agentReady, false);
-                            inTrans = false;
                         }
                         catch (System.Exception exc)
                         {
                             dbg.Show(exc.ToString(), "agent not ready");
+                        }
+                        finally
+                        {
+                            inTrans = false;
                         }
                     }
 
@@ -1684,14 +1689,26 @@ namespace norrefen
 
         private void DoFastDownloadPOP3()
         {
-            _appPresenter.FastDownloadPOP3();
-            inPOP3 = false;
+            try
+            {
+                _appPresenter.FastDownloadPOP3();
+            }
+            finally
+            {
+                inPOP3 = false;
+            }
         }
 
         private void DoDownloadPOP3()
         {
-            _appPresenter.DownloadPOP3();
-            inPOP3 = false;
+            try
+            {
+                _appPresenter.DownloadPOP3();
+            }
+            finally
+            {
+                inPOP3 = false;
+            }
         }
 
         private void dispatcherTimer2_Tick(object sender, EventArgs e)

@@ -371,6 +371,8 @@ namespace norrefen.Views
             catch (Exception ei)
             {
                 MessageBox.Show(ei.ToString(), "Settings");
+                _result = -1;
+                return;
             }
 
             _result = 0;
@@ -412,11 +414,17 @@ namespace norrefen.Views
             int ret = -1;
 
             string url = norrefen.Properties.Settings.Default.AccountServiceUrl + "/SIE/rstm/ValidateUser";
-            url = url + "?norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty);
 
             try
             {
                 request = WebRequest.Create(url) as HttpWebRequest;
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                byte[] body = Encoding.UTF8.GetBytes("norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty));
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(body, 0, body.Length);
+                }
                 response = request.GetResponse() as HttpWebResponse;
 
 
@@ -501,6 +509,11 @@ namespace norrefen.Views
                 int screenProgress = 100;
 
                 WriteAgentSettings(ref screenProgress);
+                if (_result != 0)
+                {
+                    this.Cursor = preCursor;
+                    return;
+                }
 
                 // Retry 10 times
                 int ntimes = 0;
@@ -612,7 +625,7 @@ namespace norrefen.Views
                     }
                 }
 
-                int logonresult = ValidateAccount(NodeId, pass);
+                int logonresult = ValidateAccount(id, pass);
                 if (logonresult != 0)
                 {
                     this._result = -1;
@@ -656,6 +669,11 @@ namespace norrefen.Views
                 APropertyFile = null;
                 int screenProgress = 100;
                 WriteAgentSettings(ref screenProgress);
+                if (_result != 0)
+                {
+                    this.Cursor = preCursor;
+                    return;
+                }
                 _result = 0;
                 this.Cursor = preCursor;
                 Close();
@@ -840,11 +858,17 @@ namespace norrefen.Views
             getSHA1(password);
 
             string url = norrefen.Properties.Settings.Default.AccountServiceUrl + "/SIE/rstm/ValidateUser";
-            url = url + "?norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty);
 
             try
             {
                 request = WebRequest.Create(url) as HttpWebRequest;
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                byte[] body = Encoding.UTF8.GetBytes("norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty));
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(body, 0, body.Length);
+                }
                 response = request.GetResponse() as HttpWebResponse;
 
 
@@ -968,7 +992,7 @@ namespace norrefen.Views
 
             try
             {
-                byte[] cleartext = System.Text.Encoding.ASCII.GetBytes(txtPassword1.Password);
+                byte[] cleartext = System.Text.Encoding.ASCII.GetBytes(text);
                 MD5 MD5 = new MD5CryptoServiceProvider();
                 byte[] hash = MD5.ComputeHash(cleartext);
 
@@ -1248,6 +1272,10 @@ namespace norrefen.Views
             string imageFile = AskUserForImagePath();
             if (!string.IsNullOrEmpty(imageFile))
             {
+                if (_myProfile == null)
+                {
+                    _myProfile = new Profile();
+                }
                 _myProfile.ImagePath = imageFile;
             }
         }

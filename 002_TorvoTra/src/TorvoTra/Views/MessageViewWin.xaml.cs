@@ -521,7 +521,7 @@ namespace norrefen.Views
             int swsend = 0;
 
             // a message resent from the outbox stays there until it is delivered; a failed send keeps it
-            swsend = NorrefenSend();
+            swsend = OpenFromOutbox ? NorrefenReSend() : NorrefenSend();
             
             if (swsend == 0)
             {
@@ -587,7 +587,8 @@ namespace norrefen.Views
             }
             catch (Exception ex)
             {
-                dbg.Show("Error:" + ex.ToString(), "NorrefenSend Mail Failed");
+                retval = 2;
+                dbg.ShowUser("Error:" + ex.Message, "NorrefenSend Mail Failed");
             }
             return retval;
         }
@@ -642,9 +643,10 @@ namespace norrefen.Views
                 }
                 return retval;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                dbg.Show("NorrefenSend Mail Failed");
+                retval = 2;
+                dbg.ShowUser("Error:" + ex.Message, "NorrefenSend Mail Failed");
             }
             return retval;
         }
@@ -696,7 +698,8 @@ namespace norrefen.Views
             }
             catch (Exception ex)
             {
-                dbg.Show("Error:" + ex.ToString(), "SMTP send failed");
+                retval = 2;
+                dbg.ShowUser("Error:" + ex.Message, "SMTP send failed");
             }
             return retval;
         }
@@ -801,7 +804,7 @@ namespace norrefen.Views
             {
                 if (retstr == string.Empty)
                 {
-                    retstr = c.PrimaryEmail;
+                    retstr = c.PrimaryEmail ?? string.Empty;
                     continue;
                 }
                 if (c.PrimaryEmail != null)

@@ -62,6 +62,10 @@ namespace norrefen.Views
                 {
                     autoRefreshTimer1.Start();
                 }
+                else
+                {
+                    autoRefreshTimer1.Stop();
+                }
             }
         }
 
@@ -82,6 +86,7 @@ namespace norrefen.Views
             autoRefreshTimer1 = new DispatcherTimer();
             autoRefreshTimer1.Tick += new EventHandler(DebugRefresh_Tick);
             autoRefreshTimer1.Interval = new TimeSpan(0, 0, 5);
+            this.Closed += (s, e) => autoRefreshTimer1.Stop();
         }
 
         private void DebugRefresh_Tick(object sender, EventArgs e)
@@ -106,12 +111,18 @@ namespace norrefen.Views
             {
                 iBandw = (int)((double)norrefen.Model.dbg.glUpRate[index] / 1024);
                 this.UpRate.Content = ("Up " + iBandw.ToString() + " MB/s");
+            }
+            else
+            {
+                this.UpRate.Content = ("Up " + norrefen.Model.dbg.glUpRate[index].ToString() + " KB/s");
+            }
+            if (norrefen.Model.dbg.glDownRate[index] > 1024)
+            {
                 iBandw = (int)((double)norrefen.Model.dbg.glDownRate[index] / 1024);
                 this.DownRate.Content = ("Down " + iBandw.ToString() + " MB/s");
             }
             else
             {
-                this.UpRate.Content = ("Up " + norrefen.Model.dbg.glUpRate[index].ToString() + " KB/s");
                 this.DownRate.Content = ("Down " + norrefen.Model.dbg.glDownRate[index].ToString() + " KB/s");
             }
 
@@ -120,17 +131,23 @@ namespace norrefen.Views
             {
                 iBandw = (int)((double)norrefen.Model.dbg.glPeakUpRate[index] / 1024);
                 this.PeakUpRate.Content = ("Peak Up " + iBandw.ToString() + " MB/s");
+            }
+            else
+            {
+                this.PeakUpRate.Content = ("Peak up " + norrefen.Model.dbg.glPeakUpRate[index].ToString() + " KB/s");
+            }
+            if (norrefen.Model.dbg.glPeakDownRate[index] > 1024)
+            {
                 iBandw = (int)((double)norrefen.Model.dbg.glPeakDownRate[index] / 1024);
                 this.PeakDownRate.Content = ("Peak Dn " + iBandw.ToString() + " MB/s");
             }
             else
             {
-                this.PeakUpRate.Content = ("Peak up " + norrefen.Model.dbg.glPeakUpRate[index].ToString() + " KB/s");
                 this.PeakDownRate.Content = ("Peak Dn " + norrefen.Model.dbg.glPeakDownRate[index].ToString() + " KB/s");
             }
 
             //update the link speed
-            long lSpeed = (norrefen.Model.dbg.nicArr[index].Speed / 1024);
+            long lSpeed = (norrefen.Model.dbg.nicArr[index].Speed / 8 / 1024);
             if (lSpeed > 1024)
             {
                 iBandw = (int)((double)lSpeed / 1024);

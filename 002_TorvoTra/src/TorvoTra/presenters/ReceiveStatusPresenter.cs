@@ -32,15 +32,15 @@ namespace norrefen.Presenters
             _pop3Repository = pop3Repository;
 
             _InboxMessages = new ObservableCollection<MessageMeta>(_InboxRepository.FindAll());
-            _InboxMessages.OrderBy(MessageMeta => MessageMeta.SortableDate);
+            _InboxMessages = new ObservableCollection<MessageMeta>(_InboxMessages.OrderBy(MessageMeta => MessageMeta.SortableDate));
             _OutboxMessages = new ObservableCollection<MessageMeta>(_OutboxRepository.FindAll());
-            _OutboxMessages.OrderBy(MessageMeta => MessageMeta.SortableDate);
+            _OutboxMessages = new ObservableCollection<MessageMeta>(_OutboxMessages.OrderBy(MessageMeta => MessageMeta.SortableDate));
 
             _SentMessages = new ObservableCollection<MessageMeta>(_SentRepository.FindAll());
-            _SentMessages.OrderBy(MessageMeta => MessageMeta.SortableDate);
+            _SentMessages = new ObservableCollection<MessageMeta>(_SentMessages.OrderBy(MessageMeta => MessageMeta.SortableDate));
 
             _pop3Messages = new ObservableCollection<MessageMeta>(_pop3Repository.FindAll());
-            _pop3Messages.OrderBy(MessageMeta => MessageMeta.SortableDate);
+            _pop3Messages = new ObservableCollection<MessageMeta>(_pop3Messages.OrderBy(MessageMeta => MessageMeta.SortableDate));
         }
 
         public int DownloadPOP3()
@@ -52,7 +52,7 @@ namespace norrefen.Presenters
             if (iCount==0)
             {
                 _pop3Messages = new ObservableCollection<MessageMeta>(_pop3Repository.FindAll());
-                _pop3Messages.OrderBy(MessageMeta => MessageMeta.SortableDate);
+                _pop3Messages = new ObservableCollection<MessageMeta>(_pop3Messages.OrderBy(MessageMeta => MessageMeta.SortableDate));
                 return iCount;
             }
             else
@@ -133,7 +133,7 @@ namespace norrefen.Presenters
             }
             catch (Exception ex)
             {
-                StatusText = string.Format("Message '{0}' had error during sending:" + ex.ToString(), message.Subject);
+                StatusText = string.Format("Message '{0}' had error during sending:{1}", message.Subject, ex.ToString());
             }
         }
 

@@ -49,16 +49,17 @@ namespace norrefen.Presenters
 
             try
             {
-                oFileStream = GetFileStream(pathName);
-                arrbytHashValue = osha1.ComputeHash(oFileStream);
-                oFileStream.Close();
+                using (oFileStream = GetFileStream(pathName))
+                {
+                    arrbytHashValue = osha1.ComputeHash(oFileStream);
+                }
                 strHashData = System.BitConverter.ToString(arrbytHashValue);
                 strHashData = strHashData.Replace("-", "");
                 strResult = strHashData;
             }
             catch (System.Exception ex)
             {
-                ex.ToString();
+                dbg.Show(ex.ToString(), "GetSHA1Hash");
             }
 
             return strResult;
@@ -78,16 +79,17 @@ namespace norrefen.Presenters
 
             try
             {
-                oFileStream = GetFileStream(pathName);
-                arrbytHashValue = md5Hasher.ComputeHash(oFileStream);
-                oFileStream.Close();
+                using (oFileStream = GetFileStream(pathName))
+                {
+                    arrbytHashValue = md5Hasher.ComputeHash(oFileStream);
+                }
                 strHashData = System.BitConverter.ToString(arrbytHashValue);
                 strHashData = strHashData.Replace("-", "");
                 strResult = strHashData;
             }
             catch (System.Exception ex)
             {
-                ex.ToString();
+                dbg.Show(ex.ToString(), "GetMD5Hash");
             }
 
             return strResult;

@@ -389,10 +389,14 @@ namespace norrefen.Views
 
             string url = "https://butler.nodehost.example:8443/SIE/rstm/ValidateUser";
 
-            url = url + "?norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty);
             try
             {
                 req = WebRequest.Create(url) as HttpWebRequest;
+                req.Method = "POST";
+                req.ContentType = "application/x-www-form-urlencoded";
+                byte[] body = Encoding.UTF8.GetBytes("norrefenId=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty));
+                using (Stream stream = req.GetRequestStream())
+                    stream.Write(body, 0, body.Length);
                 response = req.GetResponse() as HttpWebResponse;
                 if (response == null )
                     result = -1;
@@ -495,7 +499,7 @@ namespace norrefen.Views
                 return;
             }
 
-            int authResult = ValidateAccount(NodeId, password);
+            int authResult = ValidateAccount(username, password);
             if (authResult != 0)
             {
                 _result = -1;

@@ -45,7 +45,9 @@ namespace norrefen
         public void DownloadPOP3()
         {
             _pop3Repository.SyncPOP3Repository();
-            _pop3Messages = new ObservableCollection<MessageMeta>(_pop3Repository.FindAll());
+            _pop3Messages.Clear();
+            foreach (MessageMeta m in _pop3Repository.FindAll())
+                _pop3Messages.Add(m);
         }
 
         public ObservableCollection<MessageMeta> OutboxMessages
@@ -96,7 +98,9 @@ namespace norrefen
         private void DownloadPOP3(object sender, RoutedEventArgs e)
         {
             _pop3Repository.SyncPOP3Repository();
-            _pop3Messages = new ObservableCollection<MessageMeta>(_pop3Repository.FindAll());
+            _pop3Messages.Clear();
+            foreach (MessageMeta m in _pop3Repository.FindAll())
+                _pop3Messages.Add(m);
         }
     }
 }

@@ -77,12 +77,12 @@ namespace norrefen.Views
             }
             if (lastCharIndex != -1)
             {
-                savedString = txtTo.Text.Substring(0, lastCharIndex);
+                savedString = txtTo.Text.Substring(0, lastCharIndex+1);
                 inputString = txtTo.Text.Substring(lastCharIndex+1);
             }
             else
             {
-                savedString = txtTo.Text;
+                savedString = string.Empty;
                 inputString = txtTo.Text;
             }
 
@@ -323,7 +323,8 @@ namespace norrefen.Views
             }
             catch (Exception e)
             {
-                dbg.Show("Error:" + e.ToString(),"NorrefenSend Mail Failed");
+                sent = 2;
+                dbg.ShowUser("Error:" + e.Message,"NorrefenSend Mail Failed");
             }
  
             return sent;
@@ -364,7 +365,8 @@ namespace norrefen.Views
             }
             catch (Exception e)
             {
-                dbg.Show("Error:" + e.ToString(), "SMTP send failed");
+                sent = 2;
+                dbg.ShowUser("Error:" + e.Message, "SMTP send failed");
             }
  
             return sent;
@@ -459,7 +461,7 @@ namespace norrefen.Views
             {
                 if (selectedEmailAddress == string.Empty)
                 {
-                    selectedEmailAddress = c.PrimaryEmail; 
+                    selectedEmailAddress = c.PrimaryEmail ?? string.Empty; 
                 }
                 else
                 {

@@ -137,11 +137,11 @@ namespace norrefen.Views
                 string myfile = c.FilePath;
                 try // if the file path begins with a special prefix, it has no normal path on any drive, so build it from the incoming folder
                 {
-                    if (myfile.Substring(0, 8) == "urn_uuid")
+                    if (myfile.StartsWith("urn_uuid"))
                     {
                         filePath = NorrefenGlobals.AgentPath() + @"\incoming\" + myfile;
                     }
-                    else if (myfile.Substring(0, 8) == "clt_uuid")
+                    else if (myfile.StartsWith("clt_uuid"))
                     {
                         filePath = NorrefenGlobals.ClientPath() + @"\incoming\" + myfile;
                     }

@@ -133,8 +133,10 @@ namespace norrefen.Views
                         {
                             nA.FilePath = a.FilePath;
                         }
+                        else if (a.FilePath.StartsWith("clt_uuid"))
+                            nA.FilePath = NorrefenGlobals.ClientPath() + "\\incoming\\" + a.FilePath;
                         else
-                            nA.FilePath = NorrefenGlobals.AgentIncomingPath() + "\\" + a.FilePath;
+                            nA.FilePath = NorrefenGlobals.AgentIncomingPath() + "\\" + Path.GetFileName(a.FilePath);
 
                         nA.size = a.size;
                         if (File.Exists(nA.FilePath))
@@ -171,12 +173,12 @@ namespace norrefen.Views
                 var filePath = i.FilePath;
                 try
                 {
-                    if (filePath.Substring(0,8) == "urn_uuid")
+                    if (filePath.StartsWith("urn_uuid"))
                     {
                         //it is a file located in the agents incoming folder
                         p = NorrefenGlobals.AgentPath() + "\\incoming\\" + filePath;
                     }
-                    else if (filePath.Substring(0, 8) == "clt_uuid")
+                    else if (filePath.StartsWith("clt_uuid"))
                     {
                         //it is a file located in the clients incoming folder
                         p = NorrefenGlobals.ClientPath() + "\\incoming\\" + filePath;
@@ -230,12 +232,12 @@ namespace norrefen.Views
                 var filePath = i.FilePath;
                 try
                 {
-                    if (filePath.Substring(0, 8) == "urn_uuid")
+                    if (filePath.StartsWith("urn_uuid"))
                     {
                         //it is a file located in the agents incoming folder
                         p = NorrefenGlobals.AgentPath() + "\\incoming\\" + filePath;
                     }
-                    else if (filePath.Substring(0, 8) == "clt_uuid")
+                    else if (filePath.StartsWith("clt_uuid"))
                     {
                         //it is a file located in the clients incoming folder
                         p = NorrefenGlobals.ClientPath() + "\\incoming\\" + filePath;
@@ -289,12 +291,12 @@ namespace norrefen.Views
             filePath = i.FilePath;
             try
             {
-                if (filePath.Substring(0, 8) == "urn_uuid")
+                if (filePath.StartsWith("urn_uuid"))
                 {
                     //it is a file located in the agents incoming folder
                     p = NorrefenGlobals.AgentPath() + "\\incoming\\" + filePath;
                 }
-                else if (filePath.Substring(0, 8) == "clt_uuid")
+                else if (filePath.StartsWith("clt_uuid"))
                 {
                     //it is a file located in the clients incoming folder
                     p = NorrefenGlobals.ClientPath() + "\\incoming\\" + filePath;
@@ -344,7 +346,7 @@ namespace norrefen.Views
 
             var i = item.DataContext as AttachmentMeta;
             filePath = i.FilePath;
-            if (filePath.Substring(0, 8) == "urn_uuid")
+            if (filePath.StartsWith("urn_uuid"))
             {
                 //it is a file located in the agents incoming folder
                 p = NorrefenGlobals.AgentPath() + "\\incoming\\" + filePath;
@@ -353,7 +355,7 @@ namespace norrefen.Views
                 if (_filePath != filePath)
                     SaveAttachment(_filePath, p);
             }
-            else if (filePath.Substring(0, 8) == "clt_uuid")
+            else if (filePath.StartsWith("clt_uuid"))
             {
                 //it is a file located in the clients incoming folder
                 p = NorrefenGlobals.ClientPath() + "\\incoming\\" + filePath;
@@ -381,18 +383,20 @@ namespace norrefen.Views
             const int bufferSize = 1024 * 32;
             var buffer = new byte[bufferSize];
            
-            var readstream = File.OpenRead(InPath);
-            var writestream = new FileStream(OutPath, FileMode.Create);
-            while (true)
+            using (var readstream = File.OpenRead(InPath))
+            using (var writestream = new FileStream(OutPath, FileMode.Create))
             {
-                var bytesRead = readstream.Read(buffer, 0, buffer.Length);
-                if (bytesRead <= 0)
-                    break;
-                writestream.Write(buffer, 0, bytesRead);
+                while (true)
+                {
+                    var bytesRead = readstream.Read(buffer, 0, buffer.Length);
+                    if (bytesRead <= 0)
+                        break;
+                    writestream.Write(buffer, 0, bytesRead);
+                }
+                readstream.Close();
+                writestream.Flush();
+                writestream.Close();
             }
-            readstream.Close();
-            writestream.Flush();
-            writestream.Close();
         }
 
         public void SaveAttachment(string SaveAsfilePath, string RawLocation)
@@ -403,13 +407,14 @@ namespace norrefen.Views
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                MessageBox.Show(ex.Message, "Cannot save the attachment");
             }
         }
 
         public void SaveAttachmentAs(Object sender, RoutedEventArgs e)
         {
-            var i = e.OriginalSource as AttachmentMeta;            
+            var source = e.OriginalSource as FrameworkElement;
+            var i = source != null ? source.DataContext as AttachmentMeta : e.OriginalSource as AttachmentMeta;
 
             if (i == null)
             {
@@ -422,12 +427,12 @@ namespace norrefen.Views
             filePath = i.FilePath;
             try
             {
-                if (filePath.Substring(0, 8) == "urn_uuid")
+                if (filePath.StartsWith("urn_uuid"))
                 {
                     //it is a file located in the agents incoming folder
                     p = NorrefenGlobals.AgentPath() + "\\incoming\\" + filePath;
                 }
-                else if (filePath.Substring(0, 8) == "clt_uuid")
+                else if (filePath.StartsWith("clt_uuid"))
                 {
                     //it is a file located in the clients incoming folder
                     p = NorrefenGlobals.ClientPath() + "\\incoming\\" + filePath;
@@ -446,11 +451,10 @@ namespace norrefen.Views
                 {
                     if (File.Exists(p))
                     {
-                        var Proc1 = new Process();
-                        const string FileName = "Explorer.exe";
-                        Proc1.StartInfo.FileName = FileName;
-                        Proc1.StartInfo.Arguments = "\"" + p + "\"";
-                        Proc1.Start();
+                        var name = p == filePath ? filePath : filePath.Substring(46, filePath.Length - 46);
+                        _filePath = AskUserForSaveAsPath(name);
+                        if (_filePath != name)
+                            SaveAttachment(_filePath, p);
                     }
                     else
                     {

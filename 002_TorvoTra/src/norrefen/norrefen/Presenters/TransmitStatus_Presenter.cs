@@ -105,7 +105,7 @@ namespace norrefen.Presenters {
             set
             {
                 _pop3Messages = value;
-                OnPropertyChanged("Currentpop3Messages");
+                OnPropertyChanged("CurrentPOP3Messages");
             }
         }
 
@@ -181,7 +181,7 @@ namespace norrefen.Presenters {
             }
             catch (Exception e)
             {
-                StatusText = String.Format("Message '{0}' had error during sending:" + e.ToString(), message.Subject);
+                StatusText = String.Format("Message '{0}' had error during sending:{1}", message.Subject, e.ToString());
 
             }
         }
@@ -343,7 +343,7 @@ namespace norrefen.Presenters {
         }
 
         public void forward_Click(MessageMeta ReplyMsg) {
-            _applicationPresenter.NewMessageAsReply(ReplyMsg);            
+            _applicationPresenter.NewMessageAsForward(ReplyMsg);            
         }
 
         public void archive_Click() {
@@ -423,7 +423,7 @@ namespace norrefen.Presenters {
         }
 
         public void forward(MessageMeta ReplyMessage) {
-            _applicationPresenter.NewMessageAsReply(ReplyMessage);
+            _applicationPresenter.NewMessageAsForward(ReplyMessage);
         }
 
         public void Close() {
@@ -512,7 +512,7 @@ namespace norrefen.Presenters {
 
         public void forward(MessageMeta ReplyMessage) {
             _applicationPresenter.View.tabOutbox.Focus();
-            _applicationPresenter.NewMessageAsReply(ReplyMessage);
+            _applicationPresenter.NewMessageAsForward(ReplyMessage);
             _applicationPresenter.View.tabs2.Focus();
         }
 
@@ -673,7 +673,7 @@ namespace norrefen.Presenters {
         }
 
         public void forward_Click(MessageMeta ReplyMsg) {
-            _applicationPresenter.NewMessageAsReply(ReplyMsg);            
+            _applicationPresenter.NewMessageAsForward(ReplyMsg);            
         }
 
         public void archive_Click() {
