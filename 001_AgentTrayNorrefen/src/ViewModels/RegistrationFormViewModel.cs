@@ -526,10 +526,10 @@ namespace AgentTrayNorrefen.ViewModels
             {
                 if (webException.Response != null)
                 {
-                    using (var responce = (HttpWebResponse)webException.Response)
+                    using (var response = (HttpWebResponse)webException.Response)
                     {
                         ValidationError = string.Format("The server returned '{0}' with the status code {1} ({2:d}).",
-                                                         responce.StatusDescription, responce.StatusCode, responce.StatusCode);
+                                                         response.StatusDescription, response.StatusCode, response.StatusCode);
                         ShowRegistrationValidationError = true;
                     }
                 }
@@ -584,9 +584,9 @@ namespace AgentTrayNorrefen.ViewModels
             {
                 if (webException.Response != null)
                 {
-                    using (var responce = (HttpWebResponse)webException.Response)
+                    using (var response = (HttpWebResponse)webException.Response)
                     {
-                        if ((int)responce.StatusCode == Settings.Default.INVITE_CODE_REQUIRED)
+                        if ((int)response.StatusCode == Settings.Default.INVITE_CODE_REQUIRED)
                         {
                             ShowInviteCode = true;
                         }
@@ -628,9 +628,7 @@ namespace AgentTrayNorrefen.ViewModels
             try
             {
                 var md5 = new MD5CryptoServiceProvider();
-                var hashText = BitConverter.ToString(md5.ComputeHash(Encoding.ASCII.GetBytes(text))).ToLower().Replace("-", "");
-
-                hash = hashText;
+                hash = BitConverter.ToString(md5.ComputeHash(Encoding.ASCII.GetBytes(text))).ToLower().Replace("-", "");
             }
             catch (Exception exception)
             {
@@ -803,9 +801,9 @@ namespace AgentTrayNorrefen.ViewModels
                 }
                 else
                 {
-                    using (var responce = (HttpWebResponse)webException.Response)
+                    using (var response = (HttpWebResponse)webException.Response)
                     {
-                        if ((int)responce.StatusCode != Settings.Default.SUCCESSFUL_USER_VALIDATION)
+                        if ((int)response.StatusCode != Settings.Default.SUCCESSFUL_USER_VALIDATION)
                         {
                             ValidationError = "The username or password entered is not valid.";
                             ShowLoginValidationError = true;
@@ -908,9 +906,9 @@ namespace AgentTrayNorrefen.ViewModels
                 }
                 else
                 {
-                    using (var responce = (HttpWebResponse)webException.Response)
+                    using (var response = (HttpWebResponse)webException.Response)
                     {
-                        if ((int)responce.StatusCode == Settings.Default.INVALID_USER_OR_PASSWORD)
+                        if ((int)response.StatusCode == Settings.Default.INVALID_USER_OR_PASSWORD)
                         {
                             ValidationError = "The username is already in use - try another username.";
                             ShowRegistrationValidationError = true;
@@ -975,10 +973,10 @@ namespace AgentTrayNorrefen.ViewModels
                 setting.nodeID = nodeId;
                 setting.nodePassword = nodePassword;
                 setting.POP3Password = nodePassword;
-                setting.POP3Port = 8110.ToString();
+                setting.POP3Port = "8110";
                 setting.POP3User = string.Format("{0}@norrefen.net", nodeId);
                 setting.SMTPPassword = nodePassword;
-                setting.SMTPPort = 8025.ToString();
+                setting.SMTPPort = "8025";
                 setting.SMTPUser = string.Format("{0}@norrefen.net", nodeId);
 
                 // save the settings
