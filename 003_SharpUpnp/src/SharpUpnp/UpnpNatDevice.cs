@@ -11,9 +11,9 @@ namespace SharpUpnp
 	{
 		#region Constants
 
-		private const string HEADER1 = "POST {0} HTTP/1.1\r\nSOAPAction: \"{1}#{2}\"\r\nContent-Type: text/xml; charset=\"utf-8\"\r\nUser-Agent: SharpUPnP (UPnP/1.0)\r\nHost: {3}:{4}\r\nAccept: text/html, image/gif, image/jpeg, *; q=.2, */*; q=.2\r\nConnection: keep-alive\r\nContent-Length: {5}\r\n\r\n";
+		private const string POST_HEADER = "POST {0} HTTP/1.1\r\nSOAPAction: \"{1}#{2}\"\r\nContent-Type: text/xml; charset=\"utf-8\"\r\nUser-Agent: SharpUPnP (UPnP/1.0)\r\nHost: {3}:{4}\r\nAccept: text/html, image/gif, image/jpeg, *; q=.2, */*; q=.2\r\nConnection: keep-alive\r\nContent-Length: {5}\r\n\r\n";
 
-		private const string HEADER2 = "M-POST {0} HTTP/1.1\r\nContent-Type: text/xml; charset=\"utf-8\"\r\nMAN: \"http://schemas.xmlsoap.org/soap/envelope/\"; ns=01\r\n01-SOAPAction: \"{1}#{2}\"\r\nUser-Agent: SharpUPnP (UPnP/1.0)\r\nHost: {3}:{4}\r\nAccept: text/html, image/gif, image/jpeg, *; q=.2, */*; q=.2\r\nConnection: keep-alive\r\nContent-Length: {5}\r\n\r\n";
+		private const string M_POST_HEADER = "M-POST {0} HTTP/1.1\r\nContent-Type: text/xml; charset=\"utf-8\"\r\nMAN: \"http://schemas.xmlsoap.org/soap/envelope/\"; ns=01\r\n01-SOAPAction: \"{1}#{2}\"\r\nUser-Agent: SharpUPnP (UPnP/1.0)\r\nHost: {3}:{4}\r\nAccept: text/html, image/gif, image/jpeg, *; q=.2, */*; q=.2\r\nConnection: keep-alive\r\nContent-Length: {5}\r\n\r\n";
 
 		private const string ADD_PORT_MAPPING_SOAP_MESSAGE = "<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" s:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><s:Body><u:AddPortMapping xmlns:u=\"{0}\"><NewRemoteHost></NewRemoteHost><NewExternalPort>{2}</NewExternalPort><NewProtocol>{3}</NewProtocol><NewInternalPort>{2}</NewInternalPort><NewInternalClient>{1}</NewInternalClient><NewEnabled>1</NewEnabled><NewPortMappingDescription>{4}</NewPortMappingDescription><NewLeaseDuration>0</NewLeaseDuration></u:AddPortMapping></s:Body></s:Envelope>";
 
@@ -108,7 +108,7 @@ namespace SharpUpnp
 				);
 			string header = string.Format
 				(
-					UpnpNatDevice.HEADER1,
+					UpnpNatDevice.POST_HEADER,
 					this.ControlUrl,
 					this.ServiceType,
 					Operation.AddPortMapping.ToString(),
@@ -131,7 +131,7 @@ namespace SharpUpnp
 			);
 			string header = string.Format
 			(
-				UpnpNatDevice.HEADER1,
+				UpnpNatDevice.POST_HEADER,
 				this.ControlUrl,
 				this.ServiceType,
 				Operation.GetExternalIPAddress.ToString(),
@@ -162,7 +162,7 @@ namespace SharpUpnp
 			);
 			string header = string.Format
 			(
-				UpnpNatDevice.HEADER1,
+				UpnpNatDevice.POST_HEADER,
 				this.ControlUrl,
 				this.ServiceType,
 				Operation.DeletePortMapping.ToString(),
@@ -214,7 +214,7 @@ namespace SharpUpnp
 					stream.Write(data, 0, data.Length);
 
 					StringBuilder builder = new StringBuilder();
-					int read, lenght = 0;
+					int read, length = 0;
 					byte[] bytes = new byte[1024];
 
 					read = stream.Read(bytes, 0, bytes.Length);
@@ -229,7 +229,7 @@ namespace SharpUpnp
 						{
 							if (item.ToLower().StartsWith("content-length"))
 							{
-								lenght = int.Parse(item.Substring(item.IndexOf(':') + 1));
+								length = int.Parse(item.Substring(item.IndexOf(':') + 1));
 								break;
 							}
 						}
@@ -237,20 +237,20 @@ namespace SharpUpnp
 						int end = builder.ToString().IndexOf("\r\n\r\n");
 						if (end >= 0)
 						{
-							lenght -= read - (end + 4);
+							length -= read - (end + 4);
 						}
 					}
 
 					System.Threading.Thread.Sleep(500);
 
-					while (lenght > 0 && read > 0)
+					while (length > 0 && read > 0)
 					{
 						Array.Clear(bytes, 0, bytes.Length);
 						read = stream.Read(bytes, 0, bytes.Length);
 						if (read > 0)
 						{
 							builder.Append(Encoding.ASCII.GetString(bytes, 0, read));
-							lenght -= read;
+							length -= read;
 						}
 					}
 
