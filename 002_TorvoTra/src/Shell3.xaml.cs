@@ -32,7 +32,7 @@ namespace norrefen
     {
         private static bool RefreshLock = false;
         static public int SystemTimer1_HeartBeatCounter = 0;
-        static public int SystemTimer1_SerilizationCounter = 0;
+        static public int SystemTimer1_SerializationCounter = 0;
         static public int SystemTimer1_POP3UiRefreshCounter = 0;
         static public int SystemTimer1_OutboxUiRefreshCounter = 0;
         static public int SystemTimer1_SentUiRefreshCounter = 0;
@@ -802,7 +802,7 @@ namespace norrefen
 
         }
 
-        private void OfflineSecuity()
+        private void OfflineSecurity()
         {
             bool canUpdate= checkOnlineStatus();
 
@@ -1579,7 +1579,7 @@ namespace norrefen
                 }
 
                 SystemTimer1_HeartBeatCounter++;
-                SystemTimer1_SerilizationCounter++;
+                SystemTimer1_SerializationCounter++;
                 SystemTimer1_POP3UiRefreshCounter++;
                 SystemTimer1_OutboxUiRefreshCounter++;
                 SystemTimer1_SentUiRefreshCounter++;
@@ -1594,13 +1594,13 @@ namespace norrefen
                     SystemTimer1_HeartBeatCounter = 0;
                     RefreshLock = true;
 
-                    if (SystemTimer1_SerilizationCounter < dbg.idleSerializationFactor)
+                    if (SystemTimer1_SerializationCounter < dbg.idleSerializationFactor)
                     {
                         agentReady = true;
                     }
                     else
                     {
-                        SystemTimer1_SerilizationCounter = 0;
+                        SystemTimer1_SerializationCounter = 0;
                         agentReady = false;
                     }
                     
@@ -1616,13 +1616,13 @@ namespace norrefen
                     RefreshLock = true;
 
 
-                    if (SystemTimer1_SerilizationCounter < dbg.activeSerializationFactor)
+                    if (SystemTimer1_SerializationCounter < dbg.activeSerializationFactor)
                     {
                         agentReady = true;
                     }
                     else
                     {
-                        SystemTimer1_SerilizationCounter = 0;
+                        SystemTimer1_SerializationCounter = 0;
                         agentReady = false;
                     }
                 }
@@ -2179,9 +2179,9 @@ namespace norrefen
             ContextMenu contextMenu = new ContextMenu();
             this.ContextMenu = contextMenu;
 
-            MenuItem newfodlder = new MenuItem();
-            newfodlder.Header = "New Subfolder";
-            contextMenu.Items.Add(newfodlder);
+            MenuItem newfolder = new MenuItem();
+            newfolder.Header = "New Subfolder";
+            contextMenu.Items.Add(newfolder);
 
             MenuItem renamefolder = new MenuItem();
             renamefolder.Header = "Rename";
@@ -2191,7 +2191,7 @@ namespace norrefen
             deletefolder.Header = "Delete";
             contextMenu.Items.Add(deletefolder);
 
-            newfodlder.Click += new RoutedEventHandler(newSubFolder);
+            newfolder.Click += new RoutedEventHandler(newSubFolder);
             renamefolder.Click += new RoutedEventHandler(renameFolder);
             deletefolder.Click += new RoutedEventHandler(deleteFolder);
         }
