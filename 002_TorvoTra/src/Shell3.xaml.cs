@@ -1713,7 +1713,7 @@ namespace norrefen
 
         private void dispatcherTimer2_Tick(object sender, EventArgs e)
         {
-            int intA = 0;
+            int rounds = 0;
             while (true)
             {
                 if (!inPOP3)
@@ -1728,8 +1728,8 @@ namespace norrefen
                     ApplicationPresenter.UIDirty = false;
                 }
 
-                intA = intA + 1;
-                if (intA >= 3)
+                rounds = rounds + 1;
+                if (rounds >= 3)
                     break;
                 Thread.Sleep(5000);
             }
@@ -2251,16 +2251,16 @@ namespace norrefen
 
             SelectedImagePath = "";
 
-            String h1;
+            String header;
 
             string separator = "";
 
             while (true)
             {
-                h1 = item.Header.ToString();
-                if (h1.Contains("\\")) separator = "";
+                header = item.Header.ToString();
+                if (header.Contains("\\")) separator = "";
 
-                SelectedImagePath = h1 + separator + SelectedImagePath;
+                SelectedImagePath = header + separator + SelectedImagePath;
 
                 if (item.Parent.GetType().Equals(typeof(TreeView)))
                     break;
@@ -2319,13 +2319,13 @@ namespace norrefen
                 return true;
             }
 
-            int download = (int)dbg.glUpRate[0];
-            int upload = (int)dbg.glDownRate[0];
+            int upload = (int)dbg.glUpRate[0];
+            int download = (int)dbg.glDownRate[0];
 
             for (int i = 1; i < dbg.nicArr.Count(); i++)
             {
-                download += (int)dbg.glUpRate[i];
-                upload += (int)dbg.glDownRate[i];
+                upload += (int)dbg.glUpRate[i];
+                download += (int)dbg.glDownRate[i];
             }
 
             if (_appPresenter == null)
