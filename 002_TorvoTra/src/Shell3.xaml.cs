@@ -1034,9 +1034,7 @@ namespace norrefen
         {
             try
             {
-                List<Process> agentProcess = Process.GetProcessesByName(processName).ToList();
-
-                return agentProcess.Count;
+                return Process.GetProcessesByName(processName).ToList().Count;
             }
             catch (System.Exception exc)
             {
@@ -1442,10 +1440,9 @@ namespace norrefen
                 {
                     if (arg.IndexOf(".norrefen") != -1)
                     {
-                        string filepath = arg;
                         POP3Repository _pop3Repo = new POP3Repository();
 
-                        rfstruct = _pop3Repo.AddSettingsFromFile(filepath);
+                        rfstruct = _pop3Repo.AddSettingsFromFile(arg);
                     }
                     if (arg.IndexOf(".AgentProperty") != -1)
                     {
@@ -1806,9 +1803,7 @@ namespace norrefen
 
         private void OnTimer2Callback(object obj)
         {
-            ApplicationPresenter pres = _appPresenter;
-
-            pres.DownloadPOP3();
+            _appPresenter.DownloadPOP3();
         }
 
         public void DisplayList<T>(PresenterBase<T> presenter)
