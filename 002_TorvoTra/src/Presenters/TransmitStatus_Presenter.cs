@@ -300,7 +300,7 @@ namespace norrefen.Presenters {
                 size = message.Body.Length;
                 foreach(var attach in message.Attachments) {
                     if (attach != null) {
-                        size += (long)attach.size;  
+                        size += attach.size;  
                     }                
                 }
             }
@@ -601,7 +601,7 @@ namespace norrefen.Presenters {
                 size = message.Body.Length;
                 foreach (var attach in message.Attachments) {
                     if (attach != null) {
-                        size += (long)attach.size;
+                        size += attach.size;
                     }
                 }
             }
