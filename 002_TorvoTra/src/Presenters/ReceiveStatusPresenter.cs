@@ -45,18 +45,18 @@ namespace norrefen.Presenters
 
         public int DownloadPOP3()
         {
-            int iCount=0;
+            int result=0;
 
-            iCount = _pop3Repository.SyncPOP3Repository5(false);
+            result = _pop3Repository.SyncPOP3Repository5(false);
 
-            if (iCount==0)
+            if (result==0)
             {
                 _pop3Messages = new ObservableCollection<MessageMeta>(_pop3Repository.FindAll());
                 _pop3Messages = new ObservableCollection<MessageMeta>(_pop3Messages.OrderBy(MessageMeta => MessageMeta.SortableDate));
-                return iCount;
+                return result;
             }
             else
-                return iCount;
+                return result;
         }
 
         public ObservableCollection<MessageMeta> SentMessages
