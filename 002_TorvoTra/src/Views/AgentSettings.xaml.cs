@@ -371,9 +371,9 @@ namespace norrefen.Views
             ss = hashvalue;
 
             }
-            catch (Exception i)
+            catch (Exception ee)
             {
-                dbg.Show(i.ToString(),"Failed at SHA1 calculation");
+                dbg.Show(ee.ToString(),"Failed at SHA1 calculation");
             }
 
             return (ss);
@@ -406,15 +406,15 @@ namespace norrefen.Views
                     result = 1;
             }
 
-            catch (WebException i)
+            catch (WebException exw)
             {
-                if (i.Response == null)
+                if (exw.Response == null)
                 {
                     result = 3;
                 }
-                if (i.Response != null)
+                if (exw.Response != null)
                 {
-                    using (HttpWebResponse httpResponse = (HttpWebResponse)i.Response)
+                    using (HttpWebResponse httpResponse = (HttpWebResponse)exw.Response)
                     {
                         string mm = string.Format("The server returned '{0}' with the status code {1} ({2:d}).",
                            httpResponse.StatusDescription, httpResponse.StatusCode, httpResponse.StatusCode);

@@ -96,7 +96,7 @@ namespace norrefen.Views {
 
             HttpWebRequest request = null;
             HttpWebResponse response = null;
-			string sayHi           = getSHA1(txtPassword1.Password);
+			string passwordSha1           = getSHA1(txtPassword1.Password);
 			string serverAddr    = @"https://accounts.example:8443/SIE/rstm/CreateUser";
 			
 			try {
@@ -171,7 +171,7 @@ namespace norrefen.Views {
             HttpWebRequest request = null;
             HttpWebResponse response = null;
             int dataResponse = -1;
-			string sayHi           = getSHA1(password);
+			string passwordSha1           = getSHA1(password);
 			string serverAddr    = @"https://accounts.example:8443/SIE/rstm/ValidateUser";
 			
             try {
@@ -264,8 +264,8 @@ namespace norrefen.Views {
                 var md5_password = System.BitConverter.ToString(result).ToLower().Replace("-", "");
 
                 strReturn = md5_password;
-            } catch (Exception xcptUnused) {
-                norrefen.Model.dbg.Show(xcptUnused.ToString(), "Failed at MD5 calculation");
+            } catch (Exception xcpt) {
+                norrefen.Model.dbg.Show(xcpt.ToString(), "Failed at MD5 calculation");
             }
             return strReturn;
         }
@@ -280,8 +280,8 @@ namespace norrefen.Views {
                 var sha1_hashcode = System.BitConverter.ToString(result).ToLower().Replace("-", "");
 
                 strReturn = sha1_hashcode;
-            } catch (Exception xcptUnused) {
-                norrefen.Model.dbg.Show(xcptUnused.ToString(), "Failed at SHA1 calculation");
+            } catch (Exception xcpt) {
+                norrefen.Model.dbg.Show(xcpt.ToString(), "Failed at SHA1 calculation");
             }
             return strReturn;
         }
