@@ -146,7 +146,7 @@ namespace norrefen.Views
         {
             this.Close();
         }
-    private string CreatDirForAgent()
+    private string CreateDirForAgent()
     {
     string result = string.Empty;
     try
@@ -253,7 +253,7 @@ namespace norrefen.Views
             Nullable<int> localPort = new Nullable<int>(8900);
 
 
-        string resultd = CreatDirForAgent();
+        string resultd = CreateDirForAgent();
     if (resultd != null)
     {
     MessageBox.Show(resultd, "CreateDirsForAgent");

@@ -153,7 +153,7 @@ namespace norrefen.Views
              this.Close();
         }
 
-        private string CreatDirForAgent ()
+        private string CreateDirForAgent ()
         {
             string ret = string.Empty;
             try
@@ -256,8 +256,8 @@ namespace norrefen.Views
             IPAddress IPa = null;
             string externalIP = _setting.ExternalAddress;
             string localPort = _setting.localPort;
-            int PortNumer = 8900;
-            string ret = CreatDirForAgent();
+            int PortNumber = 8900;
+            string ret = CreateDirForAgent();
             if (ret != null)
             {
                 MessageBox.Show(ret, "CreateDirsForAgent");
@@ -295,14 +295,14 @@ namespace norrefen.Views
                     dbg.Show("Exernal IP = " + externalIP, "Before port mapping");
 
                     Random random = new Random();
-                    PortNumer = 8900;
+                    PortNumber = 8900;
                     random.Next(0, 10000);
                     // Define which port we will use for media transfer
                     // port # is much less critical than the external IP
                     screenProgress = 78;
-                    d[0].DeletePortMapping(PortNumer, Protocol.TCP, out response);
+                    d[0].DeletePortMapping(PortNumber, Protocol.TCP, out response);
 
-                    if (!d[0].AddPortMapping(PortNumer, Protocol.TCP, out response))
+                    if (!d[0].AddPortMapping(PortNumber, Protocol.TCP, out response))
                     {
                         externalIP = "0.0.0.0";
                     }
@@ -345,7 +345,7 @@ namespace norrefen.Views
                     strFilelist = strFilelist + @"transfersvc.externaladdress=" + externalIP + "\r\n";
                     _setting.ExternalAddress = externalIP;
                 }
-                _setting.localPort = PortNumer.ToString();
+                _setting.localPort = PortNumber.ToString();
 
                 _settingRepository.Update(_setting);
                 
@@ -953,11 +953,11 @@ namespace norrefen.Views
                 _myProfile.SecondaryEmail = txtEmail2.Text;
 
 
-                string fistname = string.Empty;
-                fistname = txtFirstName.Text;
-                if (fistname.Trim().Length >= 1)
+                string firstname = string.Empty;
+                firstname = txtFirstName.Text;
+                if (firstname.Trim().Length >= 1)
                 {
-                    _myProfile.FirstName = fistname;
+                    _myProfile.FirstName = firstname;
                 }
 
                 string lastname = string.Empty;
