@@ -367,8 +367,7 @@ namespace norrefen.Views
             byte[] bytes = System.Text.Encoding.ASCII.GetBytes(text);
             SHA1 sha = new SHA1CryptoServiceProvider();
             byte[] hashbytes = sha.ComputeHash(bytes);
-            string hashvalue = BitConverter.ToString(hashbytes).ToLower().Replace("-", "");
-            ss = hashvalue;
+            ss = BitConverter.ToString(hashbytes).ToLower().Replace("-", "");
 
             }
             catch (Exception ee)

@@ -388,8 +388,7 @@ namespace norrefen.Views
                 SHA1 sha1 = new SHA1CryptoServiceProvider();
                 byte[] hash = sha1.ComputeHash(cleartext);
 
-                string sha1hash = System.BitConverter.ToString(hash).ToLower().Replace("-", "");
-                ret = sha1hash;
+                ret = System.BitConverter.ToString(hash).ToLower().Replace("-", "");
             }
             catch (Exception e)
             {
@@ -996,8 +995,7 @@ namespace norrefen.Views
                 MD5 MD5 = new MD5CryptoServiceProvider();
                 byte[] hash = MD5.ComputeHash(cleartext);
 
-                string MD5hash = System.BitConverter.ToString(hash).ToLower().Replace("-", "");
-                ret = MD5hash;
+                ret = System.BitConverter.ToString(hash).ToLower().Replace("-", "");
             }
             catch (Exception e)
             {
@@ -1233,8 +1231,7 @@ namespace norrefen.Views
 
         public void Validate_Retyped_Password(object sender, RoutedEventArgs e)
         {
-            bool ret = this.DoValidate_ReType_Password();
-            if (ret == false)
+            if (this.DoValidate_ReType_Password() == false)
             {
                 dbg.ShowUser("ReTyped Password does not match", "Password not match");
             }

@@ -261,9 +261,7 @@ namespace norrefen.Views {
                 var md5 = new MD5CryptoServiceProvider();
                 byte[] result = md5.ComputeHash(textToHash);
 
-                var md5_password = System.BitConverter.ToString(result).ToLower().Replace("-", "");
-
-                strReturn = md5_password;
+                strReturn = System.BitConverter.ToString(result).ToLower().Replace("-", "");
             } catch (Exception xcpt) {
                 norrefen.Model.dbg.Show(xcpt.ToString(), "Failed at MD5 calculation");
             }
@@ -277,9 +275,7 @@ namespace norrefen.Views {
                 var sha1 = new SHA1CryptoServiceProvider();
                 byte[] result = sha1.ComputeHash(textToHash);
                 
-                var sha1_hashcode = System.BitConverter.ToString(result).ToLower().Replace("-", "");
-
-                strReturn = sha1_hashcode;
+                strReturn = System.BitConverter.ToString(result).ToLower().Replace("-", "");
             } catch (Exception xcpt) {
                 norrefen.Model.dbg.Show(xcpt.ToString(), "Failed at SHA1 calculation");
             }
@@ -461,8 +457,7 @@ namespace norrefen.Views {
         }
         public void Validate_Retyped_Password(object sender, RoutedEventArgs e) 
         {
-            bool result = DoValidate_ReType_Password();
-            if (!result) 
+            if (!DoValidate_ReType_Password()) 
             {
                 dbg.ShowUser("ReTyped Password does not match", "Password not match");
             }
@@ -478,12 +473,10 @@ namespace norrefen.Views {
         }
 
         public string NewUserId() {
-            string id = (txtUsername.Text);
-            return id;
+            return txtUsername.Text;
         }
         public string NewPassword() {
-            string id = txtPassword1.Password;
-            return id;
+            return txtPassword1.Password;
         }
         public void ChangeImage(object sender, RoutedEventArgs e) {
             this.SelectImage();
