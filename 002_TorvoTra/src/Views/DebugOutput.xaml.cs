@@ -221,8 +221,7 @@ namespace norrefen.Views
             {
                 return string.Empty;
             }
-            string fileName = (string)saveFileDlg.FileName;
-            return fileName;
+            return saveFileDlg.FileName;
 
         }
 
@@ -237,8 +236,7 @@ namespace norrefen.Views
                 {
                     return;
                 }
-                string str = debugOutput.Text;
-                File.WriteAllText(fileName, str);
+                File.WriteAllText(fileName, debugOutput.Text);
             }
             catch(Exception ex)
             {

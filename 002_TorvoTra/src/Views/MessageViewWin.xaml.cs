@@ -537,11 +537,10 @@ namespace norrefen.Views
             string errormsg = string.Empty;
 
             NorrefenEmailer send = new NorrefenEmailer();
-            string otxtbody = txtBody.Text.ToString();
             send.From = Message.From;
             send.To = txtTo.Text;
             send.Subject = txtSubject.Text;
-            send.Body = otxtbody;
+            send.Body = txtBody.Text;
             send.CC = txtCC.Text;
             send.Bcc = txtBCC.Text;
             send.AttachmentList = new List<AttachmentMeta>(_attachmentList);
