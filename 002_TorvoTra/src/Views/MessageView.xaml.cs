@@ -230,10 +230,10 @@ namespace norrefen.Views
         // to remove an attachment from attachment list
         public void RemoveAttachment_Click(object sender, RoutedEventArgs e)
         {
-            Button q = e.OriginalSource as Button;
-            if (q != null)
+            Button button = e.OriginalSource as Button;
+            if (button != null)
             {
-                AttachmentMeta selectedAttach = q.DataContext as AttachmentMeta;
+                AttachmentMeta selectedAttach = button.DataContext as AttachmentMeta;
                 _attachmentList.Remove(selectedAttach);
             }
             AttachList.ItemsSource = FilesAttached;
