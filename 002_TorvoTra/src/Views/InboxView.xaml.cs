@@ -266,7 +266,7 @@ namespace norrefen.Views
         {
             Microsoft.Win32.SaveFileDialog saveDialog = new Microsoft.Win32.SaveFileDialog();
             saveDialog.FileName = initialFileName;
-            bool? dialogSaveResult =  saveDialog.ShowDialog();
+            saveDialog.ShowDialog();
             return saveDialog.FileName;
 
         }

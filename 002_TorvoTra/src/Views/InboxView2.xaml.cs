@@ -144,8 +144,7 @@ namespace norrefen.Views
                     if (File.Exists(usefilePath))
                     {
                         Process p = new Process();
-                        string s = "Explorer.exe";
-                        p.StartInfo.FileName = s;
+                        p.StartInfo.FileName = "Explorer.exe";
                         p.StartInfo.Arguments = "\"" + usefilePath + "\"";
                         p.Start();
                     }
@@ -253,8 +252,7 @@ namespace norrefen.Views
                         if (File.Exists(usefilePath))
                         {
                             Process p = new Process();
-                            string s = "Explorer.exe";
-                            p.StartInfo.FileName = s;
+                            p.StartInfo.FileName = "Explorer.exe";
                             p.StartInfo.Arguments = "\"" + usefilePath + "\"";
                             p.Start();
                         }
@@ -307,8 +305,7 @@ namespace norrefen.Views
                         if (File.Exists(usefilePath))
                         {
                             Process p = new Process();
-                            string s = "Explorer.exe";
-                            p.StartInfo.FileName = s;
+                            p.StartInfo.FileName = "Explorer.exe";
                             p.StartInfo.Arguments = "\"" + usefilePath + "\"";
                             p.Start();
                         }
@@ -362,8 +359,7 @@ namespace norrefen.Views
                         if (File.Exists(usefilePath))
                         {
                             Process p = new Process();
-                            string s = "Explorer.exe";
-                            p.StartInfo.FileName = s;
+                            p.StartInfo.FileName = "Explorer.exe";
                             p.StartInfo.Arguments = "\"" + usefilePath + "\"";
                             p.Start();
                         }
@@ -632,7 +628,6 @@ namespace norrefen.Views
                 {
                     AttachmentMeta forwardattach;
                     string PathRoot;
-                    string msg;
                     foreach (AttachmentMeta attach in m.Attachments)
                     {
                         forwardattach = new AttachmentMeta();
@@ -658,8 +653,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            msg = "Trying to attachment a non-exist file at " + forwardattach.FilePath;
-                            dbg.Show(msg);
+                            dbg.Show("Trying to attachment a non-exist file at " + forwardattach.FilePath);
                         }
                     }
                 }
@@ -701,7 +695,6 @@ namespace norrefen.Views
         }
         public void InboxView2SizeChanged(object sender, RoutedEventArgs e)
         {
-            var window = sender as Window;
         }
     }
 }

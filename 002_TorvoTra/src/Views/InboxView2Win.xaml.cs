@@ -181,8 +181,7 @@ namespace norrefen.Views
                         if (File.Exists(fullPath))
                         {
                             System.Diagnostics.Process procAttach = new System.Diagnostics.Process();
-                            string tool = "Explorer.exe";
-                            procAttach.StartInfo.FileName = tool;
+                            procAttach.StartInfo.FileName = "Explorer.exe";
                             procAttach.StartInfo.Arguments = "\"" + fullPath + "\"";
                             procAttach.Start();
 
@@ -235,8 +234,7 @@ namespace norrefen.Views
                         if (File.Exists(fullPath))
                         {
                             System.Diagnostics.Process procAttach = new System.Diagnostics.Process();
-                            string tool = "Explorer.exe";
-                            procAttach.StartInfo.FileName = tool;
+                            procAttach.StartInfo.FileName = "Explorer.exe";
                             procAttach.StartInfo.Arguments = "\"" + fullPath + "\"";
                             procAttach.Start();
 
@@ -289,8 +287,7 @@ namespace norrefen.Views
                         if (File.Exists(fullPath))
                         {
                             System.Diagnostics.Process procAttach = new System.Diagnostics.Process();
-                            string tool = "Explorer.exe";
-                            procAttach.StartInfo.FileName = tool;
+                            procAttach.StartInfo.FileName = "Explorer.exe";
                             procAttach.StartInfo.Arguments = "\"" + fullPath + "\"";
                             procAttach.Start();
 
@@ -496,8 +493,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            string out4_ = "Trying to attachment a non-exist file at " + attach2.FilePath;
-                            dbg.Show(out4_);
+                            dbg.Show("Trying to attachment a non-exist file at " + attach2.FilePath);
                         }
                     }
                 }
@@ -526,7 +522,7 @@ namespace norrefen.Views
             Microsoft.Win32.SaveFileDialog saveDialog = new Microsoft.Win32.SaveFileDialog();
             saveDialog.FileName = initialFileName;
             saveDialog.AddExtension = true;
-           bool? dialogSaveResult =  saveDialog.ShowDialog();
+           saveDialog.ShowDialog();
            
             return saveDialog.FileName;
 

@@ -92,8 +92,7 @@ namespace norrefen.Views
 
             var reply = new MessageMeta();
             reply.From = NorrefenGlobals.SMTPUser();
-            var temp = msg.From + ";" + msg.To;
-            reply.To = temp;
+            reply.To = msg.From + ";" + msg.To;
             reply.Subject = ("Re:" + msg.Subject);
             reply.Body = ("\n\n" + msg.Body);
 
@@ -145,8 +144,7 @@ namespace norrefen.Views
                         }
                         else
                         {
-                            var err = "Trying to attachment a non-exist file at " + nA.FilePath;
-                            dbg.Show(err);
+                            dbg.Show("Trying to attachment a non-exist file at " + nA.FilePath);
                         }
                     }
                 }
@@ -198,8 +196,7 @@ namespace norrefen.Views
                         if (File.Exists(p))
                         {
                             var Proc1 = new Process();
-                            var fileName = "Explorer.exe";
-                            Proc1.StartInfo.FileName = fileName;
+                            Proc1.StartInfo.FileName = "Explorer.exe";
                             Proc1.StartInfo.Arguments = "\"" + p + "\"";
                             Proc1.Start();
                         }
@@ -257,8 +254,7 @@ namespace norrefen.Views
                         if (File.Exists(p))
                         {
                             var Proc1 = new Process();
-                            var fileName = "Explorer.exe";
-                            Proc1.StartInfo.FileName = fileName;
+                            Proc1.StartInfo.FileName = "Explorer.exe";
                             Proc1.StartInfo.Arguments = "\"" + p + "\"";
                             Proc1.Start();
                         }
@@ -316,8 +312,7 @@ namespace norrefen.Views
                     if (File.Exists(p))
                     {
                         var Proc1 = new Process();
-                        var fileName = "Explorer.exe";
-                        Proc1.StartInfo.FileName = fileName;
+                        Proc1.StartInfo.FileName = "Explorer.exe";
                         Proc1.StartInfo.Arguments = "\"" + p + "\"";
                         Proc1.Start();
                     }
@@ -521,9 +516,7 @@ namespace norrefen.Views
                 {
                     File.Delete(p);
                     //now remove it from the message attachment list so it does not get displayed any more
-                    var msg = Presenter.Message;
-
-                    msg.Attachments.Remove(i);
+                    Presenter.Message.Attachments.Remove(i);
                 }
             }
             catch (Exception ex)

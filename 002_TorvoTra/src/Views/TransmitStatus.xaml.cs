@@ -106,8 +106,7 @@ namespace norrefen.Views
 
         private void MouseDoubleClicked(object sender, RoutedEventArgs e)
         {
-            ListViewItem lvi = ((ListViewItem)(sender));
-            MessageMeta mm = lvi.Content as MessageMeta;
+            MessageMeta mm = ((ListViewItem)sender).Content as MessageMeta;
 
             if (mm != null)
             {
@@ -120,8 +119,7 @@ namespace norrefen.Views
             Button src = e.OriginalSource as Button;
             if (src != null)
             {
-                var mm = src.DataContext as MessageMeta;
-                Presenter.OpenReceiverMessageStatus(mm);
+                Presenter.OpenReceiverMessageStatus(src.DataContext as MessageMeta);
             }
         }
 
@@ -130,8 +128,7 @@ namespace norrefen.Views
             Button src = e.OriginalSource as Button;
             if (src != null)
             {
-                var mm = src.DataContext as MessageMeta;
-                Presenter.OpenReceiverMessageStatus(mm);
+                Presenter.OpenReceiverMessageStatus(src.DataContext as MessageMeta);
             }
         }
 
