@@ -167,13 +167,13 @@ namespace norrefen.Views
                 return;
             }
             var source = e.OriginalSource as FrameworkElement;
-            var vItem = source != null ? source.DataContext as AttachmentMeta : e.OriginalSource as AttachmentMeta;
-            if (vItem == null)
+            var attachment = source != null ? source.DataContext as AttachmentMeta : e.OriginalSource as AttachmentMeta;
+            if (attachment == null)
             {
                 return;
             }
             string FilePath;
-            FilePath = vItem.FilePath;
+            FilePath = attachment.FilePath;
             FilePath = FilePath.TrimEnd('\n');
             string usefilePath = "";
             try
@@ -227,8 +227,8 @@ namespace norrefen.Views
             if (button != null)
             {
                 // find the path of the clicked button:
-                AttachmentMeta fullFilePath = button.DataContext as AttachmentMeta;
-                string FilePath = fullFilePath.FilePath;
+                AttachmentMeta attachment = button.DataContext as AttachmentMeta;
+                string FilePath = attachment.FilePath;
                 try
                 {
                     if (FilePath.StartsWith("urn_uuid"))
@@ -280,8 +280,8 @@ namespace norrefen.Views
             if (button != null)
             {
                 // find the path of the clicked button:
-                AttachmentMeta fullFilePath = button.DataContext as AttachmentMeta;
-                string FilePath = fullFilePath.FilePath;
+                AttachmentMeta attachment = button.DataContext as AttachmentMeta;
+                string FilePath = attachment.FilePath;
                 try
                 {
                     if (FilePath.StartsWith("urn_uuid"))
@@ -334,8 +334,8 @@ namespace norrefen.Views
             if (button != null)
             {
                 // find the path of the clicked button:
-                AttachmentMeta fullFilePath = button.DataContext as AttachmentMeta;
-                string FilePath = fullFilePath.FilePath;
+                AttachmentMeta attachment = button.DataContext as AttachmentMeta;
+                string FilePath = attachment.FilePath;
                 try
                 {
                     if (FilePath.StartsWith("urn_uuid"))

@@ -473,8 +473,8 @@ namespace norrefen.Views
 
                     foreach (AttachmentMeta attach in receivedmessage.Attachments) {
                         AttachmentMeta attach2 = new AttachmentMeta();
-                        string fullPath = System.IO.Path.GetPathRoot(attach.FilePath);
-                        if (fullPath != "") { 
+                        string root = System.IO.Path.GetPathRoot(attach.FilePath);
+                        if (root != "") { 
                             attach2.FilePath = attach.FilePath;
                         }
                         else if (attach.FilePath.StartsWith("clt_uuid"))

@@ -133,8 +133,8 @@ namespace norrefen.Views
 
             if (btnOpen != null)
             {
-                AttachmentMeta c = btnOpen.DataContext as AttachmentMeta;
-                string myfile = c.FilePath;
+                AttachmentMeta attachment = btnOpen.DataContext as AttachmentMeta;
+                string myfile = attachment.FilePath;
                 try // if the file path begins with a special prefix, it has no normal path on any drive, so build it from the incoming folder
                 {
                     if (myfile.StartsWith("urn_uuid"))
