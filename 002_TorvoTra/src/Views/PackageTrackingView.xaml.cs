@@ -56,10 +56,10 @@ namespace norrefen.Views
             //when the user clicks on 'refresh' button the track status will be refreshed
             LastUpdate.Text = System.DateTime.Now.ToString();
             DoSendStatusRESTCall();
-            InitiaRESTCallForSendStatusDone = true;
+            InitialRESTCallForSendStatusDone = true;
         }
 
-        bool InitiaRESTCallForSendStatusDone=false;
+        bool InitialRESTCallForSendStatusDone=false;
 
         private void DoSendStatusRESTCall()
         {
@@ -78,7 +78,7 @@ namespace norrefen.Views
 
         private void TrackListMouseClicked(object sender, RoutedEventArgs e)
         {
-            if (InitiaRESTCallForSendStatusDone == false)
+            if (InitialRESTCallForSendStatusDone == false)
             {
                 LastUpdate.Text = System.DateTime.Now.ToString();
                 DoSendStatusRESTCall();
