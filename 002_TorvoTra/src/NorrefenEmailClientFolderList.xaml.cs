@@ -24,8 +24,7 @@ namespace norrefen {
             Button button = e.OriginalSource as Button;
 
             if (button != null) {
-                MessageMeta meta = button.DataContext as MessageMeta;
-                Presenter.OpenMessageHeader(meta);
+                Presenter.OpenMessageHeader(button.DataContext as MessageMeta);
             }
         }
         

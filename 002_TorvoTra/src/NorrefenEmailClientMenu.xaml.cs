@@ -125,8 +125,7 @@ namespace norrefen {
                     string fileName = packageFile.InnerText.ToString();
                     fileName = Path.GetFileName(fileName.Substring(1, fileName.Length - 1));
 
-                    XmlNodeList nodes = packageFile.GetElementsByTagName("package");
-                    scyFileName = nodes[0].Attributes[0].Value.ToString();
+                    scyFileName = packageFile.GetElementsByTagName("package")[0].Attributes[0].Value.ToString();
                     scyFileName = "urn_uuid_" + Path.GetFileName(scyFileName.Substring(9, 
                         scyFileName.Length - 9));
 
@@ -140,8 +139,7 @@ namespace norrefen {
                     } else if (File.Exists(incomingFNamePath)) {
                         attachment.FilePath = incomingFNamePath;
 
-                        NorrefenGlobals globals = new NorrefenGlobals();
-                        globals.AsyncDeSpoolAttachment(incomingFNamePath,
+                        new NorrefenGlobals().AsyncDeSpoolAttachment(incomingFNamePath,
                             incomingFName, fileName);
 
                     } else {
@@ -152,8 +150,7 @@ namespace norrefen {
                 }
 
                 if (attachment.FilePath != null) {
-                    FileInfo fi = new FileInfo(attachment.FilePath);
-                    attachment.size = fi.Length;
+                    attachment.size = new FileInfo(attachment.FilePath).Length;
 
                     message.Attachments.Add(attachment);
 

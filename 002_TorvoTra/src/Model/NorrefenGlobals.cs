@@ -33,8 +33,7 @@ namespace norrefen.Model
 
         public static string AgentMediaRoot()
         {
-            Setting setting = new SettingRepository().FindAll().FirstOrDefault();
-            return (setting ?? new Setting()).AgentMediaRoot;
+            return (new SettingRepository().FindAll().FirstOrDefault() ?? new Setting()).AgentMediaRoot;
         }
 
         public static string DefaultEXEPath()
