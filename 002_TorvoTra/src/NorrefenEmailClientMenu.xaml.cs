@@ -122,10 +122,10 @@ namespace norrefen {
                     packageFile.XmlResolver = null;
                     packageFile.Load(selectedFile);
                     string scyFileName = string.Empty;
-                    string fileName = packageFile.InnerText.ToString();
+                    string fileName = packageFile.InnerText;
                     fileName = Path.GetFileName(fileName.Substring(1, fileName.Length - 1));
 
-                    scyFileName = packageFile.GetElementsByTagName("package")[0].Attributes[0].Value.ToString();
+                    scyFileName = packageFile.GetElementsByTagName("package")[0].Attributes[0].Value;
                     scyFileName = "urn_uuid_" + Path.GetFileName(scyFileName.Substring(9, 
                         scyFileName.Length - 9));
 
